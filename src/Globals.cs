@@ -1,0 +1,112 @@
+using Microsoft.Office.Tools.Outlook;
+using System;
+using System.Collections.Generic;
+
+namespace outlook_dav
+{
+    [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
+    internal sealed partial class Globals
+    {
+        
+        private Globals()
+        {
+        }
+        
+        internal static ThisAddIn ThisAddIn
+        {
+            get
+            {
+                return _ThisAddIn;
+            }
+            set
+            {
+                if ((_ThisAddIn == null))
+                {
+                    _ThisAddIn = value;
+                }
+                else
+                {
+                    throw new System.NotSupportedException();
+                }
+            }
+        }
+        
+        private static Microsoft.Office.Tools.Outlook.Factory _factory;
+        
+        internal static Microsoft.Office.Tools.Outlook.Factory Factory
+        {
+            get
+            {
+                return _factory;
+            }
+            set
+            {
+                if ((_factory == null))
+                {
+                    _factory = value;
+                }
+                else
+                {
+                    throw new System.NotSupportedException();
+                }
+            }
+        }
+        
+        private static ThisRibbonCollection _ThisRibbonCollection;
+        
+        internal static ThisRibbonCollection Ribbons
+        {
+            get
+            {
+                if ((_ThisRibbonCollection == null))
+                {
+                    _ThisRibbonCollection = new ThisRibbonCollection(_factory.GetRibbonFactory());
+                }
+                return _ThisRibbonCollection;
+            }
+        }
+        
+        private static ThisFormRegionCollection _ThisFormRegionCollection;
+        
+        internal static ThisFormRegionCollection FormRegions
+        {
+            get
+            {
+                if ((_ThisFormRegionCollection == null))
+                {
+                    _ThisFormRegionCollection = new ThisFormRegionCollection(Globals.ThisAddIn.GetFormRegions());
+                }
+                return _ThisFormRegionCollection;
+            }
+        }
+    }
+    
+    [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal sealed class ThisFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
+    {
+        
+        public ThisFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) : 
+                base(list)
+        {
+        }
+
+        internal WindowFormRegionCollection this[Microsoft.Office.Interop.Outlook.Explorer explorer] { get { return
+        ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(explorer,
+        typeof(WindowFormRegionCollection)))); } }
+        
+        internal WindowFormRegionCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector] { get { return
+        ((WindowFormRegionCollection)(Globals.ThisAddIn.GetFormRegions(inspector,
+        typeof(WindowFormRegionCollection)))); } }
+    }
+    
+    [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal sealed class WindowFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
+    {
+        
+        public WindowFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) : 
+                base(list)
+        {
+        }
+    }
+}
