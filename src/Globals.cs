@@ -13,6 +13,8 @@ namespace outlook_dav
         {
         }
         
+        private static ThisAddIn _ThisAddIn;
+        
         internal static ThisAddIn ThisAddIn
         {
             get
@@ -78,6 +80,32 @@ namespace outlook_dav
                     _ThisFormRegionCollection = new ThisFormRegionCollection(Globals.ThisAddIn.GetFormRegions());
                 }
                 return _ThisFormRegionCollection;
+            }
+        }
+    }
+    
+    [System.Diagnostics.DebuggerNonUserCode()]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
+    internal sealed class ThisRibbonCollection : Microsoft.Office.Tools.Ribbon.RibbonCollectionBase
+    {   
+        internal ThisRibbonCollection(Microsoft.Office.Tools.Ribbon.RibbonFactory factory) : 
+                base(factory)
+        {
+        }
+        
+        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector]
+        {
+            get
+            {
+                return this.GetRibbonContextCollection<ThisRibbonCollection>(inspector);
+            }
+        }
+        
+        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Explorer explorer]
+        {
+            get
+            {
+                return this.GetRibbonContextCollection<ThisRibbonCollection>(explorer);
             }
         }
     }

@@ -14,9 +14,6 @@ namespace outlook_dav
 	public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
 	{
 	
-		List<dav_folder<Outlook.AppointmentItem>> a_folders = new List<dav_folder<Outlook.AppointmentItem>>();
-		List<dav_folder<Outlook.TaskItem>> t_folders = new List<dav_folder<Outlook.TaskItem>>();
-		List<dav_folder<Outlook.ContactItem>> c_folders = new List<dav_folder<Outlook.ContactItem>>();
 		
 		public static void check_timezone(ref string s)
 		{

@@ -9,10 +9,11 @@ using System.Windows.Forms;
 
 namespace outlook_dav
 {
-    [StartupObject(0)]
     [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
+        public static System.Collections.Generic.Dictionary<string, string> timezone_mappings = new System.Collections.Generic.Dictionary<string, string>();
+
         /// <summary>
         /// Each entry pairs a Windows zone name with a tz database name and a display label. This
         /// must run before any lookup in timezone_mappings.

@@ -22,7 +22,6 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace outlook_dav
 {
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
@@ -355,6 +354,17 @@ namespace outlook_dav
             return returnValue;
         }
 
+        static byte[] entropy;
+
+        /// <summary>
+        /// Fixed DPAPI entropy. Changing it makes every stored password unreadable; DecryptString
+        /// then returns an empty password.
+        /// </summary>
+        static ThisAddIn()
+        {
+            entropy = Encoding.Unicode.GetBytes("outlook_caldav_shroud...");
+        }
+
         // see https://blog.ndepend.com/encrypt-decrypt-secure-string-c/
         public static string EncryptString(System.Security.SecureString input)
         {
@@ -384,6 +394,14 @@ namespace outlook_dav
                 return new SecureString();
             }
         }
+
+        [DllImport("user32.dll", EntryPoint = "FindWindow", SetLastError = true)]
+        static extern IntPtr FindWindowByCaption(IntPtr ZeroOnly, string lpWindowName);
+
+        [DllImport("user32.dll")]
+        static extern bool PostMessage(IntPtr hWnd, uint Msg, int wParam, int lParam);
+
+        const uint WM_CLOSE = 0x0010;
 
         public static void message_box_timed(string msg, string caption, int timeout)
         {

@@ -224,6 +224,14 @@ namespace outlook_dav
 				return op_cnt - propfind_cnt;
 			}
 
+			Dictionary<string, string> store;
+			Dictionary<string, string> etags;
+			int c_etag;
+			int op_cnt;
+			int propfind_cnt;
+			public bool no_etag_on_upload;
+			public bool rename_uploads;
+
 			public mock_http_server()
 			{
 				c_etag = 1;
@@ -231,6 +239,8 @@ namespace outlook_dav
 		}
 		public partial class test_exception : Exception
 		{
+			public string txt;
+
 			public test_exception(string s)
 			{
 				txt = s;

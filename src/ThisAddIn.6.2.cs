@@ -318,32 +318,6 @@ namespace outlook_dav
     }
 
     [System.Diagnostics.DebuggerNonUserCode()]
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-    internal sealed class ThisRibbonCollection : Microsoft.Office.Tools.Ribbon.RibbonCollectionBase
-    {   
-        internal ThisRibbonCollection(Microsoft.Office.Tools.Ribbon.RibbonFactory factory) : 
-                base(factory)
-        {
-        }
-        
-        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Inspector inspector]
-        {
-            get
-            {
-                return this.GetRibbonContextCollection<ThisRibbonCollection>(inspector);
-            }
-        }
-        
-        internal ThisRibbonCollection this[Microsoft.Office.Interop.Outlook.Explorer explorer]
-        {
-            get
-            {
-                return this.GetRibbonContextCollection<ThisRibbonCollection>(explorer);
-            }
-        }
-    }
-    
-    [System.Diagnostics.DebuggerNonUserCode()]
     internal sealed class ThisFormRegionCollection : Microsoft.Office.Tools.Outlook.FormRegionCollectionBase
     {
         public ThisFormRegionCollection(System.Collections.Generic.IList<Microsoft.Office.Tools.Outlook.IFormRegion> list) : 

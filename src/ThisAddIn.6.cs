@@ -229,7 +229,7 @@ namespace outlook_dav
             /// reused. Returns null on any failure. The passed entry_id replaces the one the
             /// download left, since the placeholder had none.
             /// </summary>
-            public folder_item_info download_entry(string href, string entry_id)
+            public folder_item_info download_entry(string href, string entry_id = null)
             {
                 Dictionary<href_key, folder_item_info> items = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
                 href_key ikey = new href_key(href);

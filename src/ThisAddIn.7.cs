@@ -22,10 +22,18 @@ namespace outlook_dav
 {
   public partial class ThisAddIn
   {
+    public enum folder_type { none, calendar, task, contact }
+
     private partial class dav_folder<item_type> {
       [System.Runtime.Serialization.DataContract]
       class _folder_info 
       {
+        public string url;
+        public string user;
+        public string pwd;
+        public int sync_ival;
+        public int folder_type;
+
         public _folder_info()
         {
         }
@@ -35,9 +43,21 @@ namespace outlook_dav
       {
         public string etag;
         public string href;
+        public string item_data;
+        public string entry_id;
+        public int todo;
+        public string last_modified;
       }
 
+      const int todo_take_remote_entry = 2;
+      const int todo_delete_remote = 3;
+      const int todo_new_remote_entry_new_local = 4;
+
       public partial class rel_entry_data {
+        public string href;
+        public string etag;
+        public string last_modified;
+
         public rel_entry_data() {
           href = null;
           etag = null;
@@ -169,6 +189,22 @@ namespace outlook_dav
         {
           // Save errors are logged and swallowed; the caller is not told.
           logger.Error("save_item exception for item: " + get_item_summary(i));
+        }
+      }
+
+      void invoke_inspector(item_type i)
+      {
+        if (i is AppointmentItem)
+        {
+          (i as AppointmentItem).Display();
+        }
+        else if (i is TaskItem)
+        {
+          (i as TaskItem).Display();
+        }
+        else if (i is ContactItem)
+        {
+          (i as ContactItem).Display();
         }
       }
 
@@ -395,6 +431,8 @@ namespace outlook_dav
     };
 
     public partial class href_key {
+      public string href;
+
       public href_key(string _href) {
         href = host_relative_url(_href);
       }
@@ -420,7 +458,7 @@ namespace outlook_dav
       public int CompareTo(href_key h) {
         return unescaped(href).CompareTo(unescaped(h.href));
       }
-      public class EqualityComparer {
+      public class EqualityComparer : IEqualityComparer<href_key> {
         public bool Equals(href_key x, href_key y) { return href_key.unescaped(x.href) == href_key.unescaped(y.href); }
         public int  GetHashCode (href_key x)       { return href_key.unescaped(x.href).GetHashCode();              }
       }

@@ -2822,15 +2822,6 @@ namespace outlook_dav
         #endregion
 
         #region encryption
-        /// <summary>
-        /// Fixed DPAPI entropy. Changing it makes every stored password unreadable; DecryptString
-        /// then returns an empty password.
-        /// </summary>
-        static ThisAddIn()
-        {
-            entropy = Encoding.Unicode.GetBytes("outlook_caldav_shroud...");
-        }
-
         public static SecureString ToSecureString(string input)
         {
             SecureString s = new SecureString();

@@ -20,6 +20,63 @@ namespace outlook_dav
 	{
 		private partial class dav_folder<item_type>
 		{
+			log4net.ILog logger;
+			Outlook.Folder folder;
+			ThisAddIn addin;
+			public string set_url;
+			string url_base;
+			string org_set_url;
+			string user;
+			string pwd;
+			string server = "";
+			string ctag;
+			string test_config;
+			public bool is_google;
+			bool is_card { get { return folder.DefaultItemType == Outlook.OlItemType.olContactItem; } }
+			bool test_mode;
+			bool http_error;
+			bool have_set_location;
+			bool have_relations;
+			bool thread_running;
+			bool server_to_local_only;
+			bool use_report;
+			int sync_ival;
+			int fast_update;
+			public mock_http_server mock_serv;
+			HttpClient http_client;
+			Dictionary<string, rel_entry_data> relations = new Dictionary<string, rel_entry_data>();
+			object relations_lock = new object();
+			bool relations_dirty;
+			Dictionary<href_key, folder_item_info> items_from_server = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
+			Dictionary<href_key, folder_item_info> items_to_server = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
+			System.Windows.Forms.Timer timer;
+
+			/// <summary>
+			/// A config string puts the folder in test mode: it is read instead of the config file
+			/// and requests go to a mock server. Otherwise the timer is armed so the folder syncs
+			/// soon after it is registered and then every sync_ival minutes.
+			/// </summary>
+			public dav_folder(Outlook.Folder folder, log4net.ILog logger, ThisAddIn addin, System.Threading.SynchronizationContext context, string config = null)
+			{
+				this.folder = folder;
+				this.logger = logger;
+				this.addin = addin;
+				if (config != null)
+				{
+					test_mode = true;
+					test_config = config;
+					mock_serv = new mock_http_server();
+				}
+				if (get_config() && !test_mode)
+					fast_update = 1000;
+				if (!test_mode)
+				{
+					timer = new System.Windows.Forms.Timer();
+					timer.Tick += timer_elapsed;
+					start_timer();
+				}
+			}
+
 			/// <summary>
 			/// Runs when no saved relations exist and records every item of this type with its
 			/// entry id and last modification time. Items with href or etag user properties keep

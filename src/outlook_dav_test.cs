@@ -7,18 +7,27 @@ namespace outlook_dav
     using System.IO;
     using System.Net;
     using System.Net.Http;
+    using System.Collections.Generic;
     using Microsoft.Office.Interop.Outlook;
     using Outlook = Microsoft.Office.Interop.Outlook;
     using Office = Microsoft.Office.Core;
     using Microsoft.Office.Tools.Outlook;
 
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
         internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
         private object missing = System.Type.Missing;
         internal Microsoft.Office.Interop.Outlook.Application Application;
+        List<dav_folder<Outlook.AppointmentItem>> a_folders = new List<dav_folder<Outlook.AppointmentItem>>();
+        List<dav_folder<Outlook.TaskItem>> t_folders = new List<dav_folder<Outlook.TaskItem>>();
+        List<dav_folder<Outlook.ContactItem>> c_folders = new List<dav_folder<Outlook.ContactItem>>();
+        ILog logger;
+        internal static System.Threading.SynchronizationContext current_context;
+        internal static int syncs_running;
+        internal Office.IRibbonUI RibbonUI;
+        bool started;
+        System.Windows.Forms.Form form;
 
 #if TEST_CHECK_VCARD
         static public void test_check_vcard()
@@ -365,135 +374,6 @@ namespace outlook_dav
             Globals.Factory = factory;
         }
 
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        protected override void Initialize()
-        {
-            base.Initialize();
-            this.Application = this.GetHostItem<Microsoft.Office.Interop.Outlook.Application>(typeof(Microsoft.Office.Interop.Outlook.Application), "Application");
-            Globals.ThisAddIn = this;
-            System.Windows.Forms.Application.EnableVisualStyles();
-            this.InitializeCachedData();
-            this.InitializeControls();
-            this.InitializeComponents();
-            this.InitializeData();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        protected override void FinishInitialization()
-        {
-            this.InternalStartup();
-            this.OnStartup();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        protected override void InitializeDataBindings()
-        {
-            this.BeginInitialization();
-            this.BindToData();
-            this.EndInitialization();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void InitializeCachedData()
-        {
-            if (this.DataHost == null)
-                return;
-            if (this.DataHost.IsCacheInitialized)
-                this.DataHost.FillCachedData(this);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void InitializeData()
-        {
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void BindToData()
-        {
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
-        private void StartCaching(string MemberName)
-        {
-            this.DataHost.StartCaching(this, MemberName);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
-        private void StopCaching(string MemberName)
-        {
-            this.DataHost.StopCaching(this, MemberName);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
-        private bool IsCached(string MemberName)
-        {
-            return this.DataHost.IsCached(this, MemberName);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void BeginInitialization()
-        {
-            ((Microsoft.Office.Tools.AddInBase)this).BeginInit();
-            this.CustomTaskPanes.BeginInit();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void EndInitialization()
-        {
-            this.CustomTaskPanes.EndInit();
-            ((Microsoft.Office.Tools.AddInBase)this).EndInit();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void InitializeControls()
-        {
-            this.CustomTaskPanes = ((Microsoft.Office.Tools.Factory)Globals.Factory).CreateCustomTaskPaneCollection(null, null, "CustomTaskPanes", "CustomTaskPanes", this);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        private void InitializeComponents()
-        {
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
-        private bool NeedsFill(string MemberName)
-        {
-            return this.DataHost.NeedsFill(this, MemberName);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
-        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-        protected override void OnShutdown()
-        {
-            ((System.IDisposable)this.CustomTaskPanes).Dispose();
-            base.OnShutdown();
-        }
-        
         #endregion
 
 public partial class mock_http_server
