@@ -158,7 +158,7 @@ namespace outlook_dav
 				}
 			}
 
-			public rel_entry_data get_item_entry_data(string entry_id, bool create = false)
+			public rel_entry_data get_item_entry_data(string entry_id, bool create = true)
 			{
 				rel_entry_data item = null;
 				lock (relations_lock) {

@@ -56,6 +56,7 @@ namespace tests
         public static HttpResponseMessage request(string method, string path, string body = null, Dictionary<string, string> headers = null)
         {
             var m = new HttpRequestMessage(new HttpMethod(method), url(path));
+            m.Headers.ConnectionClose = true;
             if (body != null)
                 m.Content = new StringContent(body, Encoding.UTF8, body.StartsWith("<") ? "application/xml" : path.EndsWith(".vcf") ? "text/vcard" : "text/calendar");
             if (headers != null)
