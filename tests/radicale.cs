@@ -72,13 +72,13 @@ namespace tests
         }
 
         /// <summary>
-        /// A new calendar collection holding the given component (VEVENT or VTODO); returns its
+        /// A new calendar collection holding the given components (VEVENT, VTODO); returns its
         /// collection name.
         /// </summary>
-        public static string make_calendar(string component)
+        public static string make_calendar(params string[] components)
         {
             string name = "cal_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            request("MKCALENDAR", name + "/", "<?xml version=\"1.0\" encoding=\"utf-8\"?><C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop><C:supported-calendar-component-set><C:comp name=\"" + component + "\"/></C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>").EnsureSuccessStatusCode();
+            request("MKCALENDAR", name + "/", "<?xml version=\"1.0\" encoding=\"utf-8\"?><C:mkcalendar xmlns:D=\"DAV:\" xmlns:C=\"urn:ietf:params:xml:ns:caldav\"><D:set><D:prop><C:supported-calendar-component-set>" + string.Concat(System.Linq.Enumerable.Select(components, c => "<C:comp name=\"" + c + "\"/>")) + "</C:supported-calendar-component-set></D:prop></D:set></C:mkcalendar>").EnsureSuccessStatusCode();
             return name + "/";
         }
 
