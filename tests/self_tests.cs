@@ -25,7 +25,14 @@ namespace tests
             ui.take_boxes();
             // the self-test's GET of www.dav-test.example goes through the system proxy
             System.Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + web_stub.web_server.start(0) + "/");
-            ui.run(() => host.add_in.run_all_server_tests(host.application.Session.Folders));
+            try
+            {
+                ui.run(() => host.add_in.run_all_server_tests(host.application.Session.Folders));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("http_proxy", null);
+            }
             Assert.Empty(ui.take_boxes());
         }
 
