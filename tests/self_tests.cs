@@ -24,6 +24,7 @@ namespace tests
             var host = add_in.host;
             ui.take_boxes();
             // the self-test's GET of www.dav-test.example goes through the system proxy
+            string proxy = System.Environment.GetEnvironmentVariable("http_proxy");
             System.Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + web_stub.web_server.start(0) + "/");
             try
             {
@@ -31,7 +32,7 @@ namespace tests
             }
             finally
             {
-                System.Environment.SetEnvironmentVariable("http_proxy", null);
+                System.Environment.SetEnvironmentVariable("http_proxy", proxy);
             }
             Assert.Empty(ui.take_boxes());
         }
