@@ -12,7 +12,9 @@ namespace tests
 {
     /// <summary>
     /// A Radicale server on 127.0.0.1 with a free port and a temporary storage folder, user
-    /// "test" with password "test", for the whole test run.
+    /// "test" with password "test", for the whole test run. Radicale runs under waitress: its own
+    /// server answers in HTTP/1.0, and Mono's HTTP client then at times reuses the closed
+    /// connection.
     /// </summary>
     public static class radicale
     {
@@ -29,9 +31,11 @@ namespace tests
             l.Start();
             port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            server = Process.Start(new ProcessStartInfo("radicale", "--config \"\" --server-hosts 127.0.0.1:" + port +
-                " --storage-filesystem-folder " + dir + "/collections --auth-type htpasswd --auth-htpasswd-filename " + dir +
-                "/users --auth-htpasswd-encryption plain --rights-type owner_only --logging-level warning") { UseShellExecute = false });
+            File.WriteAllText(Path.Combine(dir, "config"), "[auth]\ntype = htpasswd\nhtpasswd_filename = " + dir + "/users\nhtpasswd_encryption = plain\n" +
+                "[rights]\ntype = owner_only\n[storage]\nfilesystem_folder = " + dir + "/collections\n[logging]\nlevel = warning\n");
+            var start = new ProcessStartInfo("waitress-serve", "--listen=127.0.0.1:" + port + " radicale:application") { UseShellExecute = false };
+            start.EnvironmentVariables["RADICALE_CONFIG"] = Path.Combine(dir, "config");
+            server = Process.Start(start);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
             client = new HttpClient(new HttpClientHandler() { Credentials = new NetworkCredential("test", "test"), PreAuthenticate = true });
             for (int i = 0; i < 100; i++)

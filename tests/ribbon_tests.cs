@@ -72,6 +72,16 @@ namespace tests
             return ui.trace().Substring(start);
         }
 
+        /// <summary>
+        /// What one folder's sync logged on the UI thread, up to the next folder's sync.
+        /// </summary>
+        static string folder_log(string log, ol.Folder folder)
+        {
+            int start = log.IndexOf("sync " + folder.Name + " (manual)");
+            var next = new System.Text.RegularExpressions.Regex(@"INFO  sync \S+ \((manual|auto)\)").Match(log, start + 1);
+            return next.Success ? log.Substring(start, next.Index - start) : log.Substring(start);
+        }
+
         [Fact]
         public void config_rules()
         {
@@ -84,14 +94,13 @@ namespace tests
                 Assert.DoesNotContain("secret", config);
                 string pwd = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(config)["pwd"].ToString();
                 Assert.Equal("secret", ThisAddIn.ToInsecureString(ThisAddIn.DecryptString(pwd)));
-                Assert.Contains("sync interval: 0", log);
+                Assert.Contains("sync interval: 0", folder_log(log, folder));
 
                 // no config, or one that is not JSON: no sync
                 foreach (string bad in new[] { null, "url=x" })
                 {
                     folder = add_in.new_folder("config", ol.OlDefaultFolders.olFolderCalendar);
-                    log = sync_with_config(folder, bad);
-                    Assert.Contains("sync " + folder.Name, log);
+                    log = folder_log(sync_with_config(folder, bad), folder);
                     Assert.DoesNotContain("sync: url:", log);
                 }
 
@@ -104,7 +113,7 @@ namespace tests
                 // a Google DAV url
                 folder = add_in.new_folder("config", ol.OlDefaultFolders.olFolderCalendar);
                 log = sync_with_config(folder, "{\"url\":\"https://www.google.com/calendar/dav/test@gmail.example/events/\",\"user\":\"test\",\"pwd\":\"!test\",\"sync_ival\":0}");
-                Assert.Contains("is_google", log);
+                Assert.Contains("is_google", folder_log(log, folder));
             });
         }
     }

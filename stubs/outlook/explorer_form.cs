@@ -15,6 +15,7 @@ namespace outlook_stub
         FlowLayoutPanel ribbon_panel = new FlowLayoutPanel();
         TreeView folder_tree = new TreeView();
         ListBox item_list = new ListBox();
+        TextBox new_subject = new TextBox();
         ContextMenuStrip folder_menu = new ContextMenuStrip();
         XNamespace ui = "http://schemas.microsoft.com/office/2009/07/customui";
 
@@ -28,7 +29,14 @@ namespace outlook_stub
             folder_tree.Dock = DockStyle.Left;
             folder_tree.Width = 250;
             item_list.Dock = DockStyle.Fill;
+            Button new_item = new Button() { Text = "New item", Dock = DockStyle.Right };
+            new_item.Click += (s, e) => add_item();
+            Panel new_panel = new Panel() { Dock = DockStyle.Bottom, Height = 25 };
+            new_subject.Dock = DockStyle.Fill;
+            new_panel.Controls.Add(new_subject);
+            new_panel.Controls.Add(new_item);
             Controls.Add(item_list);
+            Controls.Add(new_panel);
             Controls.Add(folder_tree);
             Controls.Add(ribbon_panel);
             add_ribbon_buttons();
@@ -37,7 +45,7 @@ namespace outlook_stub
             folder_tree.ExpandAll();
             folder_tree.AfterSelect += (s, e) => show_items();
             folder_tree.NodeMouseClick += (s, e) => { if (e.Button == MouseButtons.Right) show_folder_menu(e.Node, e.Location); };
-            host.invalidated += id => BeginInvoke((Action)(() => update_button(id)));
+            host.invalidated += id => BeginInvoke((Action)(() => { update_button(id); show_items(); }));
             FormClosed += (s, e) => host.shutdown();
         }
 
@@ -104,6 +112,29 @@ namespace outlook_stub
             }
             if (folder_menu.Items.Count > 0)
                 folder_menu.Show(folder_tree, location);
+        }
+
+        /// <summary>
+        /// A new item of the selected folder's type with the typed subject (for contacts: first
+        /// and last name), saved in that folder, as a user makes one in Outlook.
+        /// </summary>
+        void add_item()
+        {
+            ol.MAPIFolder f = folder_tree.SelectedNode?.Tag as ol.MAPIFolder;
+            if (f == null || f.DefaultItemType == ol.OlItemType.olMailItem || new_subject.Text == "")
+                return;
+            dynamic i = host.application.CreateItem(f.DefaultItemType);
+            if (f.DefaultItemType == ol.OlItemType.olContactItem)
+            {
+                string[] names = new_subject.Text.Split(new[] { ' ' }, 2);
+                i.FirstName = names[0];
+                i.LastName = names.Length > 1 ? names[1] : "";
+            }
+            else
+                i.Subject = new_subject.Text;
+            i.Move(f);
+            new_subject.Text = "";
+            show_items();
         }
 
         void show_items()
