@@ -36,7 +36,9 @@ namespace tests
             var start = new ProcessStartInfo("waitress-serve", "--listen=127.0.0.1:" + port + " radicale:application") { UseShellExecute = false };
             start.EnvironmentVariables["RADICALE_CONFIG"] = Path.Combine(dir, "config");
             server = Process.Start(start);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
+            EventHandler stop = (s, e) => { try { server.Kill(); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += stop;
+            AppDomain.CurrentDomain.DomainUnload += stop;
             client = new HttpClient(new HttpClientHandler() { Credentials = new NetworkCredential("test", "test"), PreAuthenticate = true });
             for (int i = 0; i < 100; i++)
             {
