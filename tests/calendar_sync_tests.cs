@@ -124,6 +124,25 @@ namespace tests
         }
 
         [Fact]
+        public void folder_found_at_startup_syncs_on_its_timer()
+        {
+            ui.run(() =>
+            {
+                // startup registers the folders that have a config file, as search_folders finds them
+                var parent = add_in.new_folder("startup", ol.OlDefaultFolders.olFolderCalendar);
+                var found = (ol.Folder)parent.Folders.Add("found", ol.OlDefaultFolders.olFolderCalendar);
+                string cal2 = radicale.make_calendar("VEVENT");
+                add_in.write_config(found, radicale.url(cal2));
+                var a = (ol.AppointmentItem)add_in.host.application.CreateItem(ol.OlItemType.olAppointmentItem);
+                a.Subject = "on time";
+                a.Move(found);
+                typeof(ThisAddIn).GetMethod("search_folders", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(add_in.host.add_in, new object[] { parent.Folders });
+                ui.wait(() => radicale.entries(cal2).Count == 1, 20);
+                Assert.Contains("sync found (auto)", ui.trace());
+            });
+        }
+
+        [Fact]
         public void sync_without_changes_changes_nothing()
         {
             ui.run(() =>

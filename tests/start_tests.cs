@@ -50,10 +50,40 @@ namespace tests
             }
         }
 
-        public static string[] in_new_domain(string key)
+        /// <summary>
+        /// Loads the add-in, shows the stand-in explorer and closes it; returns what the add-in
+        /// logged meanwhile.
+        /// </summary>
+        public string close_explorer(string data_home)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data_home);
+            return ui.run(() =>
+            {
+                var h = new add_in_host();
+                h.load();
+                int start = ui.trace().Length;
+                var explorer = new explorer_form(h);
+                explorer.Show();
+                explorer.Close();
+                return ui.trace().Substring(start);
+            });
+        }
+
+        static startup_run in_new_domain()
         {
             AppDomain d = AppDomain.CreateDomain("outlook", null, AppDomain.CurrentDomain.SetupInformation);
-            var run = (startup_run)d.CreateInstanceAndUnwrap(typeof(startup_run).Assembly.FullName, typeof(startup_run).FullName);
+            return (startup_run)d.CreateInstanceAndUnwrap(typeof(startup_run).Assembly.FullName, typeof(startup_run).FullName);
+        }
+
+        public static string closed_explorer_log()
+        {
+            ui.take_boxes();
+            return in_new_domain().close_explorer(Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
+        }
+
+        public static string[] in_new_domain(string key)
+        {
+            var run = in_new_domain();
             ui.take_boxes();
             return run.start(key, Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
         }
@@ -69,6 +99,12 @@ namespace tests
             var boxes = startup_run.in_new_domain(null);
             Assert.Equal(new[] { caption + "This version of pelbeFen Outlook DAV is expired.\nPlease check www.pelbefen.de for a newer version", "folders: 0" }, boxes);
             Assert.Contains("----- Startup -----", ui.trace());
+        }
+
+        [Fact]
+        public void closing_the_explorer_raises_shutdown()
+        {
+            Assert.Contains("shutdown complete", startup_run.closed_explorer_log());
         }
 
         [Fact]
