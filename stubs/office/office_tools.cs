@@ -294,30 +294,12 @@ namespace Microsoft.Office.Tools.Outlook
 
         public IList<IFormRegion> GetFormRegions(Microsoft.Office.Interop.Outlook.Explorer explorer, Type formRegionCollectionType)
         {
-            return empty_form_regions(formRegionCollectionType);
+            return new List<IFormRegion>();
         }
 
         public IList<IFormRegion> GetFormRegions(Microsoft.Office.Interop.Outlook.Inspector inspector, Type formRegionCollectionType)
         {
-            return empty_form_regions(formRegionCollectionType);
-        }
-
-        // An empty collection of the asked type when it can be made from a list, so the
-        // caller's cast to that type holds; else a plain empty list.
-        private static IList<IFormRegion> empty_form_regions(Type collection_type)
-        {
-            List<IFormRegion> empty = new List<IFormRegion>();
-            if (collection_type != null && typeof(IList<IFormRegion>).IsAssignableFrom(collection_type) && !collection_type.IsAbstract)
-            {
-                try
-                {
-                    return (IList<IFormRegion>)Activator.CreateInstance(collection_type, new object[] { empty });
-                }
-                catch (MissingMethodException)
-                {
-                }
-            }
-            return empty;
+            return new List<IFormRegion>();
         }
     }
 }
@@ -330,11 +312,8 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public abstract class RibbonCollectionBase
     {
-        private readonly RibbonFactory factory;
-
         protected RibbonCollectionBase(RibbonFactory factory)
         {
-            this.factory = factory;
         }
 
         protected T GetRibbonContextCollection<T>(object context)

@@ -397,48 +397,14 @@ namespace outlook_stub
 
     public class user_properties : ol.UserProperties
     {
-        private readonly Dictionary<string, user_property> properties = new Dictionary<string, user_property>(StringComparer.OrdinalIgnoreCase);
-
         internal user_properties()
         {
         }
 
-        internal user_property add(string name, object value)
-        {
-            user_property p = new user_property(this, name, value);
-            properties[name] = p;
-            return p;
-        }
-
-        internal void remove(string name)
-        {
-            properties.Remove(name);
-        }
-
+        // Nothing in the add-in adds a user property, so none is ever found.
         public ol.UserProperty Find(string Name, object Custom = null)
         {
-            user_property p;
-            return Name != null && properties.TryGetValue(Name, out p) ? p : null;
-        }
-    }
-
-    public class user_property : ol.UserProperty
-    {
-        private readonly user_properties owner;
-        private readonly string name;
-
-        internal user_property(user_properties owner, string name, object value)
-        {
-            this.owner = owner;
-            this.name = name;
-            Value = value;
-        }
-
-        public dynamic Value { get; set; }
-
-        public void Delete()
-        {
-            owner.remove(name);
+            return null;
         }
     }
 }
