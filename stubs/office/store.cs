@@ -345,11 +345,6 @@ namespace outlook_stub
             return new List<item>(list);
         }
 
-        internal bool contains(item i)
-        {
-            return list.Contains(i);
-        }
-
         internal void add(item i)
         {
             if (!list.Contains(i))
