@@ -302,7 +302,7 @@ namespace outlook_dav
             // part of it. The match ignores case.
             if (!string.IsNullOrEmpty(text))
             {
-                s = new Regex("\\r\\n" + text + "\r\n", RegexOptions.IgnoreCase).Replace(s, "\r\n");
+                s = new Regex("\\r\\n" + Regex.Escape(text) + "\r\n", RegexOptions.IgnoreCase).Replace(s, "\r\n");
             }
         }
         public static void test_check_uid()
@@ -513,9 +513,9 @@ namespace outlook_dav
             // A new UID on each call keeps every generated event distinct. Only Start is read
             // back.
             text = text + "\r\nDURATION:PT1H\r\nUID:" + Guid.NewGuid() + "\r\nSUMMARY:x\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+            string text2 = get_tmp_file_name() + ".ics";
             try
             {
-                string text2 = get_tmp_file_name() + ".ics";
                 StreamWriter streamWriter = new StreamWriter(text2);
                 streamWriter.Write(text);
                 streamWriter.Close();
@@ -528,6 +528,7 @@ namespace outlook_dav
             catch (System.Exception ex)
             {
                 logger.Error("icalendar_to_datetime exception: " + get_exception_msg(ex) + "\nsrc: " + ex.Source + "\nstack: " + ex.StackTrace);
+                File.Delete(text2);
                 return DateTime.MinValue;
             }
         }

@@ -233,6 +233,7 @@ namespace outlook_dav
             catch (Exception ex)
             {
                 logger.Error("import_task_item exception: " + get_exception_msg(ex) + "\nsrc: " + ex.Source + "\nstack: " + ex.StackTrace);
+                File.Delete(fn);
                 return null;
             }
         }

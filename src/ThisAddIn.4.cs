@@ -34,7 +34,7 @@ namespace outlook_dav
 						return new Dictionary<string, string>() {{ "Status", "412" }};
 					if (!d.ContainsKey("Content-Type"))
 						MessageBox.Show("no content-type given for upload", "pelbeFen Outlook DAV test");
-					if (d["Content-Type"].IndexOf("text/calendar; charset=utf-8") == -1 && d["Content-Type"].IndexOf("text/vcard") == -1)
+					else if (d["Content-Type"].IndexOf("text/calendar; charset=utf-8") == -1 && d["Content-Type"].IndexOf("text/vcard") == -1)
 					{
 						MessageBox.Show("unrecognized content-type for upload", "pelbeFen Outlook DAV test");
 					}

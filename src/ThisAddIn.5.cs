@@ -26,12 +26,13 @@ namespace outlook_dav
 		{
 			private void do_sync_to_local(object o)
 			{
+				progress_form progress = null;
 				try {
 					DateTime time = DateTime.Now;
 					string sid = folder.StoreID;
 					NameSpace session = addin.Application.GetNamespace("MAPI");
 					// No progress window for an empty import.
-					progress_form progress = items_from_server.Count > 0 ? progress_form.create(items_from_server.Count, "Importing " + items_from_server.Count + " items from server") : null;
+					progress = items_from_server.Count > 0 ? progress_form.create(items_from_server.Count, "Importing " + items_from_server.Count + " items from server") : null;
 					int tcount = 1;
 					foreach (var pair in items_from_server) {
 						string href = pair.Key.href;
@@ -101,6 +102,9 @@ namespace outlook_dav
 					save_relations();
 				} catch (Exception e) {
 					logger.Error("sync_to_local exception: " + get_exception_msg(e) + "\nsrc: " + e.Source + "\nstack: " + e.StackTrace);
+					if (progress != null) {
+						progress.Dispose();
+					}
 				}
 				logger.Info("sync_to_local finished");
 				return;
@@ -445,7 +449,7 @@ namespace outlook_dav
 					{ "Depth", "0" },
 				});
 				string server = null;
-				if (rheaders.TryGetValue("Server", out server)) {
+				if (rheaders != null && rheaders.TryGetValue("Server", out server)) {
 					this.server = server;
 				}
 				logger.Info("Server: " + server);
@@ -505,7 +509,7 @@ namespace outlook_dav
 					{ "Content-Type", "application/xml; charset=utf-8" },
 				});
 				string server = null;
-				if (rheaders.TryGetValue("Server", out server)) {
+				if (rheaders != null && rheaders.TryGetValue("Server", out server)) {
 					this.server = server;
 				}
 				logger.Info("Server: " + server);

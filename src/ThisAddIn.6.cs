@@ -338,6 +338,7 @@ namespace outlook_dav
                         set_config(new JavaScriptSerializer().Serialize(info));
                     }
                     string pset_url;
+                    bool set_location = false;
                     try
                     {
                         info.url = info.url.Trim();
@@ -349,7 +350,7 @@ namespace outlook_dav
                             if (info.url.StartsWith("*"))
                             {
                                 info.url = info.url.Substring(1);
-                                have_set_location = true;
+                                have_set_location = set_location = true;
                                 retry = true;
                             }
                             if (info.url.StartsWith("<"))
@@ -404,13 +405,13 @@ namespace outlook_dav
 
                     // set_url, url_base and have_set_location are reset only when the normalized
                     // URL changes. Reloading the same URL keeps the current set_url as it is. A
-                    // new URL also clears a have_set_location that the "*" prefix set above.
+                    // new URL keeps have_set_location only when the "*" prefix set it above.
                     if (org_set_url != pset_url)
                     {
                         org_set_url = pset_url;
                         set_url = pset_url;
                         url_base = set_url_base(pset_url);
-                        have_set_location = false;
+                        have_set_location = set_location;
                     }
                 }
                 catch

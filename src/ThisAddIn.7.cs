@@ -391,6 +391,8 @@ namespace outlook_dav
           logger.Error("OpenSharedItem " + file_name);
           logger.Error("calendar data:\n" + s);
           logger.Error("make_dav_item exception: " + get_exception_msg(exc) + "\nsrc: " + exc.Source + "\nstack: " + exc.StackTrace);
+          if (file_name != null)
+            File.Delete(file_name);
 
           // SUMMARY is matched only after a line break. If it is not found, the whole text is
           // shown.

@@ -21,7 +21,7 @@ namespace outlook_dav
 		private partial class dav_folder<item_type>
 		{
 			log4net.ILog logger;
-			Outlook.Folder folder;
+			public Outlook.Folder folder;
 			ThisAddIn addin;
 			public string set_url;
 			string url_base;
@@ -423,11 +423,10 @@ namespace outlook_dav
 						logger.Info("ctag not changed: " + ctag);
 						return;
 					}
-					this.ctag = ctag;
 					Dictionary<string, string> http_result;
 					string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
 					http_result = http_request(set_url, "PROPFIND", xml, new Dictionary<string, string>() {{ "Depth", "1" }, { "Content-Type", "application/xml; charset=utf-8" }});
-					string res = http_result == null ? null : http_result["Body"];
+					string res = http_result == null || http_result["Status"] != "207" ? null : http_result["Body"];
 					if (string.IsNullOrEmpty(res))
 					{
 						logger.Warn("no response");
@@ -439,6 +438,7 @@ namespace outlook_dav
 						logger.Warn("xml parser error for: " + res);
 						return;
 					}
+					this.ctag = ctag;
 					XNamespace dav_ns = "DAV:";
 					HashSet<string> entries_found = new HashSet<string>();
 					Dictionary<href_key, folder_item_info> new_entries = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());

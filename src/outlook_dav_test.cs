@@ -295,7 +295,7 @@ namespace outlook_dav
                 Outlook.Folder folder = o as Outlook.Folder;
                 if (folder.DefaultItemType == Outlook.OlItemType.olAppointmentItem)
                 {
-                    if (a_folders.FindIndex(x => x == folder) < 0)
+                    if (a_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
                     {
                         dav_folder<AppointmentItem> i = new dav_folder<Outlook.AppointmentItem>(folder, logger, this, current_context);
                         a_folders.Add(i);
@@ -303,7 +303,7 @@ namespace outlook_dav
                 }
                 else if (folder.DefaultItemType == Outlook.OlItemType.olTaskItem)
                 {
-                    if (t_folders.FindIndex(x => x == folder) < 0)
+                    if (t_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
                     {
                         dav_folder<Outlook.TaskItem> i = new dav_folder<Outlook.TaskItem>(folder, logger, this, current_context);
                         t_folders.Add(i);
@@ -311,7 +311,7 @@ namespace outlook_dav
                 }
                 else if (folder.DefaultItemType == Outlook.OlItemType.olContactItem)
                 {
-                    if (t_folders.FindIndex(x => x == folder) < 0)
+                    if (c_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
                     {
                         dav_folder<Outlook.ContactItem> i = new dav_folder<Outlook.ContactItem>(folder, logger, this, current_context);
                         c_folders.Add(i);

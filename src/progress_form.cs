@@ -91,7 +91,7 @@ class progress_form : System.Windows.Forms.Form {
             visible = true;
         }
         string text = "ETA: ";
-        if(est > 120) {
+        if(est > 60) {
             text += Math.Floor(est / 60) + " mins, ";
         }
         text += Math.Floor(est % 60) + " secs";

@@ -50,12 +50,20 @@ namespace tests
             ui.run(() =>
             {
                 var folder = add_in.new_folder("enable", ol.OlDefaultFolders.olFolderCalendar);
+                var contacts = add_in.new_folder("enable", ol.OlDefaultFolders.olFolderContacts);
                 int errors = add_in.host.callback_errors.Count;
                 add_in.host.call_with_context("on_folder_context_click", folder);
                 // folder_setup.hta is started through mshta, which this machine lacks
                 Assert.Equal(errors + 1, add_in.host.callback_errors.Count);
+                // a second click, the setup dialog having been closed unsaved, registers no second folder
+                add_in.host.call_with_context("on_folder_context_click", folder);
+                add_in.host.call_with_context("on_folder_context_click", contacts);
+                add_in.host.call_with_context("on_folder_context_click", contacts);
+                int start = ui.trace().Length;
                 add_in.sync();
-                Assert.Contains("sync " + folder.Name + " (manual)", ui.trace());
+                string log = ui.trace().Substring(start);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "sync " + folder.Name + @" \(manual\)"));
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "sync " + contacts.Name + @" \(manual\)"));
             });
         }
 
@@ -109,6 +117,8 @@ namespace tests
                 folder = add_in.new_folder("config", ol.OlDefaultFolders.olFolderCalendar);
                 log = sync_with_config(folder, "{\"url\":\"*<" + radicale.url(cal) + "\",\"user\":\"test\",\"pwd\":\"!test\",\"sync_ival\":60}");
                 Assert.Contains("sync: url: " + radicale.url(cal) + ", user: test", log);
+                // "*" marks the url as the collection itself: no discovery
+                Assert.DoesNotContain("get_set_location for " + radicale.url(cal), ui.trace());
 
                 // a Google DAV url
                 folder = add_in.new_folder("config", ol.OlDefaultFolders.olFolderCalendar);
