@@ -147,7 +147,7 @@ namespace outlook_dav
 				IO.FileInfo fi = new IO.FileInfo(file);
 				if (fi.LastAccessTime < DateTime.Now.AddMonths(-6))		// erase if not accessed in the last 6 months
 				{
-					fi.Delete();
+					try { fi.Delete(); } catch { }	// a locked or read-only file stays for the next start
 				}
 			}
 		}
@@ -352,7 +352,7 @@ namespace outlook_dav
 				Outlook.Folder folder = arg as Outlook.Folder;
 				if (folder.DefaultItemType == Outlook.OlItemType.olAppointmentItem)
 				{
-					if (a_folders.FindIndex(x => (object)x == (object)folder) < 0)
+					if (a_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
 					{
 						dav_folder<Outlook.AppointmentItem> df = new dav_folder<Outlook.AppointmentItem>(folder, lgr, this, current_context, null);
 						a_folders.Add(df);
@@ -360,7 +360,7 @@ namespace outlook_dav
 				}
 				else if (folder.DefaultItemType == Outlook.OlItemType.olTaskItem)
 				{
-					if (t_folders.FindIndex(x => (object)x == (object)folder) < 0)
+					if (t_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
 					{
 						dav_folder<Outlook.TaskItem> df = new dav_folder<Outlook.TaskItem>(folder, lgr, this, current_context, null);
 						t_folders.Add(df);
@@ -368,7 +368,7 @@ namespace outlook_dav
 				}
 				else if (folder.DefaultItemType == Outlook.OlItemType.olContactItem)
 				{
-					if (t_folders.FindIndex(x => (object)x == (object)folder) < 0)
+					if (c_folders.FindIndex(x => x.folder.EntryID == folder.EntryID) < 0)
 					{
 						dav_folder<Outlook.ContactItem> df = new dav_folder<Outlook.ContactItem>(folder, lgr, this, current_context, null);
 						c_folders.Add(df);

@@ -469,12 +469,11 @@ namespace outlook_dav
 			    log("ctag not changed: " + new_ctag);
 			    return;
 			}
-		    ctag = new_ctag; // this will be overwritten if something changes
 		    Dictionary<string, string> result;
 		    string report = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
 		    result = http_request(set_url, "PROPFIND", report, new Dictionary<string, string>{{"Depth", "1"},{"Content-Type", "application/xml"}});
 		
-		    string txt = result == null ? null : result["Body"];
+		    string txt = result == null || result["Status"] != "207" ? null : result["Body"];
 		    if(String.IsNullOrEmpty(txt))
 			{
 			    log("no response");
@@ -486,6 +485,7 @@ namespace outlook_dav
 			    log("xml parser error for: " + txt);
 			    return;
 			}
+		    ctag = new_ctag; // this will be overwritten if something changes
 		    XNamespace DAV = "DAV:";
 		    foreach(var pair in local_items) pair.Value.found = false;
 		    var download_items = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());

@@ -861,8 +861,10 @@ namespace outlook_dav
                         Dictionary<string, string> headers = http_request(url_base + kv.Key.href, "GET", null, new Dictionary<string, string>());
 
                         string status = null;
-                        headers.TryGetValue("Status", out status);
-                        if (!string.IsNullOrEmpty(status) && Convert.ToInt32(status) < 300)
+                        int status_code;
+                        if (headers != null)
+                            headers.TryGetValue("Status", out status);
+                        if (int.TryParse(status, out status_code) && status_code < 300)
                         {
                             string body = null;
                             headers.TryGetValue("Body", out body);

@@ -244,6 +244,7 @@ namespace outlook_dav {
           this.set_config (new JavaScriptSerializer ().Serialize (fi));
         }
         string nurl;
+        bool set_location = false;
         try {
           fi.url = fi.url.Trim();
           bool found;
@@ -251,7 +252,7 @@ namespace outlook_dav {
             found = false;
             if(fi.url.StartsWith("*")) {
               fi.url = fi.url.Substring(1);
-              have_set_location = true;
+              have_set_location = set_location = true;
               found = true;
             }
             if(fi.url.StartsWith("<")) {
@@ -285,13 +286,13 @@ namespace outlook_dav {
           log("   is_google");
         }
 
-        // The URL state is reset only when the URL changes. Clearing have_set_location here
-        // overrides a "*" prefix that was read in the same call.
+        // The URL state is reset only when the URL changes. have_set_location then stays set
+        // only when a "*" prefix was read in the same call.
         if(org_set_url != nurl) {
           org_set_url = nurl;
           set_url = nurl;
           url_base = set_url_base (nurl);
-          have_set_location = false;
+          have_set_location = set_location;
         }
 
       }

@@ -184,6 +184,8 @@ namespace outlook_dav
                     log("OpenSharedItem " + fn);
                     log("calendar data:\n" + s);
                     log("make_dav_item exception: " + e.Message + "\nsrc: " + e.Source + "\nstack: " + e.StackTrace);
+                    if (fn != null)
+                        System.IO.File.Delete(fn);
 
                     Regex sum_re = new Regex(@"(\r\n|\r|\n)SUMMARY:([^\r\n]*)", RegexOptions.IgnoreCase);
                     Match sum_match = sum_re.Match(s);

@@ -325,8 +325,8 @@ namespace outlook_dav
                 "X-MS-OLK-FORCEINSPECTOROPEN:TRUE\n" +
                 "VERSION:2.0\n" +
                 "BEGIN:VEVENT\n" +
-                "DTEND:" + then.ToString("yyyyMMddTHHmmssZ") + "\n" +
-                "DTSTART:" + now.ToString("yyyyMMddTHHmmssZ") + "\n" +
+                "DTEND:" + then.ToUniversalTime().ToString("yyyyMMddTHHmmssZ") + "\n" +
+                "DTSTART:" + now.ToUniversalTime().ToString("yyyyMMddTHHmmssZ") + "\n" +
                 "SUMMARY;LANGUAGE=en-gb:test\n" +
                 "END:VEVENT\n" +
                 "END:VCALENDAR\n";

@@ -573,14 +573,13 @@ namespace outlook_dav
 
                     // An unchanged, non-empty ctag means the collection is unchanged, so listing
                     // is skipped. A server without ctag support returns null, so every pass lists.
-                    // The ctag is stored before the listing succeeds.
+                    // The ctag is stored once the listing has been read.
                     string chg_tag = get_ctag();
                     if (!string.IsNullOrEmpty(chg_tag) && ctag == chg_tag)
                     {
                         log("ctag not changed: " + chg_tag);
                         return;
                     }
-                    ctag = chg_tag;
 
                     XNamespace dav = "DAV:";
 
@@ -608,7 +607,7 @@ namespace outlook_dav
                         dict = http_request(set_url, "REPORT", xml2, new Dictionary<string, string>() { { "Depth", "1" }, { "Content-Type", "text/xml" } });
                     }
 
-                    string s1 = dict == null ? null : dict["Body"];
+                    string s1 = dict == null || dict["Status"] != "207" ? null : dict["Body"];
                     if (string.IsNullOrEmpty(s1))
                     {
                         log("no response");
@@ -620,6 +619,7 @@ namespace outlook_dav
                         log("xml parser error for: " + s1);
                         return;
                     }
+                    ctag = chg_tag;
 
                     // Mark and sweep: every snapshot entry starts as not found. Entries the
                     // listing does not mention are then treated as deleted on the server.
@@ -1216,7 +1216,7 @@ namespace outlook_dav
                         {
                             int last_i = href.LastIndexOf('/');
                             if (!new_name.StartsWith("/")) last_i++;
-                            new_name = set_url + href.Substring(0, last_i) + new_name;
+                            new_name = set_url.Substring(0, set_url.Length - new Uri(set_url).AbsolutePath.Length) + (new_name.StartsWith("/") ? "" : href.Substring(0, last_i)) + new_name;
                         }
 
                         new_name = new_name.Substring(set_url.Length - new Uri(set_url).AbsolutePath.Length);
@@ -1308,9 +1308,8 @@ namespace outlook_dav
                             log("   no href");
                             continue;
                         }
-                        // Matches are stored under the href exactly as the server sent it, not
-                        // URL-decoded. Callers look up their own keys.
-                        string href = x_href.Value;
+                        // Matches are stored under the URL-decoded href, as the listing keys them.
+                        string href = HttpUtility.UrlDecode(x_href.Value);
 
                         XElement x_status = null;
                         try { x_status = re.Element(dav + "propstat").Element(dav + "status"); }
@@ -2434,7 +2433,7 @@ namespace outlook_dav
             if (t.StartDate != DateTime.MinValue && t.StartDate.Year != 4501)
             {
                 a.Start = t.StartDate;
-                a.ReminderMinutesBeforeStart = (t.StartDate - t.ReminderTime).Minutes;
+                a.ReminderMinutesBeforeStart = (int)(t.StartDate - t.ReminderTime).TotalMinutes;
                 a.End = t.DueDate;
                 if (is_google)
                     a.AllDayEvent = true;
@@ -3155,7 +3154,7 @@ namespace outlook_dav
             {
                 FileInfo fi = new FileInfo(fn);
                 if (fi.LastAccessTime < DateTime.Now.AddMonths(-6))
-                    fi.Delete();
+                    try { fi.Delete(); } catch { } // a locked or read-only file stays for the next start
             }
         }
 
@@ -3317,7 +3316,7 @@ namespace outlook_dav
                 Outlook.Folder f = o as Outlook.Folder;
                 if (f.DefaultItemType == Outlook.OlItemType.olAppointmentItem)
                 {
-                    if (a_folders.FindIndex(x => { return (object)x == (object)f; }) < 0)
+                    if (a_folders.FindIndex(x => { return x.folder.EntryID == f.EntryID; }) < 0)
                     {
                         var df = new dav_folder<Outlook.AppointmentItem>(f, lgr, this, current_context, null);
                         a_folders.Add(df);
@@ -3325,7 +3324,7 @@ namespace outlook_dav
                 }
                 else if (f.DefaultItemType == Outlook.OlItemType.olTaskItem)
                 {
-                    if (t_folders.FindIndex(x => { return (object)x == (object)f; }) < 0)
+                    if (t_folders.FindIndex(x => { return x.folder.EntryID == f.EntryID; }) < 0)
                     {
                         var df = new dav_folder<Outlook.TaskItem>(f, lgr, this, current_context, null);
                         t_folders.Add(df);
@@ -3333,7 +3332,7 @@ namespace outlook_dav
                 }
                 else if (f.DefaultItemType == Outlook.OlItemType.olContactItem)
                 {
-                    if (t_folders.FindIndex(x => { return (object)x == (object)f; }) < 0)
+                    if (c_folders.FindIndex(x => { return x.folder.EntryID == f.EntryID; }) < 0)
                     {
                         var df = new dav_folder<Outlook.ContactItem>(f, lgr, this, current_context, null);
                         c_folders.Add(df);
