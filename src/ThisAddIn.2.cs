@@ -163,24 +163,24 @@ namespace outlook_dav
             // colon follows. Everything between ofs and that mark is looked up as one name, so a
             // further parameter before the colon makes the lookup miss and the line stays as it
             // is.
-            int num = s.IndexOf(':', ofs);
-            if (num == -1)
+            int pos = s.IndexOf(':', ofs);
+            if (pos == -1)
             {
-                num = s.IndexOf(';', ofs);
+                pos = s.IndexOf(';', ofs);
             }
-            if (num == -1)
+            if (pos == -1)
             {
                 return;
             }
-            int num2 = num - ofs;
-            string text;
-            if (timezone_mappings.TryGetValue(unquote_string(s.Substring(ofs, num2)), out text))
+            int len = pos - ofs;
+            string tz;
+            if (timezone_mappings.TryGetValue(unquote_string(s.Substring(ofs, len)), out tz))
             {
                 // The quotes are inside the removed span and the mapped name goes in bare, so
                 // DTSTART;TZID="W. Europe Standard Time":... becomes
                 // DTSTART;TZID=Europe/Berlin:...
-                s = s.Remove(ofs, num2);
-                s = s.Insert(ofs, text);
+                s = s.Remove(ofs, len);
+                s = s.Insert(ofs, tz);
             }
         }
 
@@ -189,28 +189,28 @@ namespace outlook_dav
             // CRLF, CR and LF all end a line, and the join below writes CRLF everywhere, so the
             // result has CRLF line endings even when no name is mapped. Prefixes are compared
             // case-sensitively, and folded continuation lines are not joined first.
-            string[] array = Regex.Split(s, "\r\n|\r|\n");
-            for (int i = 0; i < array.Length; i++)
+            string[] lines = Regex.Split(s, "\r\n|\r|\n");
+            for (int i = 0; i < lines.Length; i++)
             {
-                if (array[i].StartsWith("TZID:"))
+                if (lines[i].StartsWith("TZID:"))
                 {
-                    string text;
+                    string tz;
                     // An unknown name leaves the line untouched.
-                    if (timezone_mappings.TryGetValue(unquote_string(array[i].Substring(5)), out text))
+                    if (timezone_mappings.TryGetValue(unquote_string(lines[i].Substring(5)), out tz))
                     {
-                        array[i] = "TZID:" + text;
+                        lines[i] = "TZID:" + tz;
                     }
                 }
-                else if (array[i].StartsWith("DTSTART;TZID="))
+                else if (lines[i].StartsWith("DTSTART;TZID="))
                 {
-                    handle_tzid(ref array[i], 7);
+                    handle_tzid(ref lines[i], 7);
                 }
-                else if (array[i].StartsWith("DTEND;TZID="))
+                else if (lines[i].StartsWith("DTEND;TZID="))
                 {
-                    handle_tzid(ref array[i], 5);
+                    handle_tzid(ref lines[i], 5);
                 }
             }
-            s = string.Join("\r\n", array);
+            s = string.Join("\r\n", lines);
         }
         /// <summary>
         /// Each failed check shows a message box; nothing is thrown. The test reads
@@ -219,31 +219,31 @@ namespace outlook_dav
         /// </summary>
         public static void test_check_timezone2()
         {
-            string text;
-            if (!timezone_mappings.TryGetValue("America/Atlantic Time", out text) || text != "America/Halifax")
+            string tz;
+            if (!timezone_mappings.TryGetValue("America/Atlantic Time", out tz) || tz != "America/Halifax")
             {
                 MessageBox.Show("test_check_timezone2 test 0 failed", "pelbeFen Outlook DAV");
             }
-            if (!timezone_mappings.TryGetValue("Europe/Tallinn", out text) || text != "Europe/Kiev")
+            if (!timezone_mappings.TryGetValue("Europe/Tallinn", out tz) || tz != "Europe/Kiev")
             {
                 MessageBox.Show("test_check_timezone2 test 0.1 failed", "pelbeFen Outlook DAV");
             }
-            if (!timezone_mappings.TryGetValue("Europe/Vilnius", out text) || text != "Europe/Kiev")
+            if (!timezone_mappings.TryGetValue("Europe/Vilnius", out tz) || tz != "Europe/Kiev")
             {
                 MessageBox.Show("test_check_timezone2 test 0.2 failed", "pelbeFen Outlook DAV");
             }
-            // Outlook output with quoted Windows names. text2 is the same calendar with the
+            // Outlook output with quoted Windows names. expected is the same calendar with the
             // VTIMEZONE TZID and the DTSTART and DTEND parameters rewritten.
             string s = "BEGIN:VCALENDAR\r\nPRODID:-//Microsoft Corporation//Outlook 15.0 MIMEDIR//EN\r\nVERSION:2.0\r\nBEGIN:VTIMEZONE\r\nTZID:W. Europe Standard Time\r\nBEGIN:STANDARD\r\nDTSTART:19701028T030000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=10\r\nTZOFFSETFROM:+0200\r\nTZOFFSETTO:+0100\r\nEND:STANDARD\r\nBEGIN:DAYLIGHT\r\nDTSTART:19700325T020000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=3\r\nTZOFFSETFROM:+0100\r\nTZOFFSETTO:+0200\r\nEND:DAYLIGHT\r\nEND:VTIMEZONE\r\nBEGIN:VEVENT\r\nCREATED:20150416T071333Z\r\nDESCRIPTION:\\n\r\nDTEND;TZID=\"W. Europe Standard Time\":20150417T083000\r\nDTSTAMP:20150416T071333Z\r\nDTSTART;TZID=\"W. Europe Standard Time\":20150417T080000\r\nSUMMARY;LANGUAGE=en-us:test\r\nTRANSP:OPAQUE\r\nUID:040000008200E00074C5B7101A82E00800000000A0DC269C2578D001000000000000000\r\n\t0100000008A3301B35D95654890FD338B70702A7F\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
-            string text2 = "BEGIN:VCALENDAR\r\nPRODID:-//Microsoft Corporation//Outlook 15.0 MIMEDIR//EN\r\nVERSION:2.0\r\nBEGIN:VTIMEZONE\r\nTZID:Europe/Berlin\r\nBEGIN:STANDARD\r\nDTSTART:19701028T030000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=10\r\nTZOFFSETFROM:+0200\r\nTZOFFSETTO:+0100\r\nEND:STANDARD\r\nBEGIN:DAYLIGHT\r\nDTSTART:19700325T020000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=3\r\nTZOFFSETFROM:+0100\r\nTZOFFSETTO:+0200\r\nEND:DAYLIGHT\r\nEND:VTIMEZONE\r\nBEGIN:VEVENT\r\nCREATED:20150416T071333Z\r\nDESCRIPTION:\\n\r\nDTEND;TZID=Europe/Berlin:20150417T083000\r\nDTSTAMP:20150416T071333Z\r\nDTSTART;TZID=Europe/Berlin:20150417T080000\r\nSUMMARY;LANGUAGE=en-us:test\r\nTRANSP:OPAQUE\r\nUID:040000008200E00074C5B7101A82E00800000000A0DC269C2578D001000000000000000\r\n\t0100000008A3301B35D95654890FD338B70702A7F\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+            string expected = "BEGIN:VCALENDAR\r\nPRODID:-//Microsoft Corporation//Outlook 15.0 MIMEDIR//EN\r\nVERSION:2.0\r\nBEGIN:VTIMEZONE\r\nTZID:Europe/Berlin\r\nBEGIN:STANDARD\r\nDTSTART:19701028T030000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=10\r\nTZOFFSETFROM:+0200\r\nTZOFFSETTO:+0100\r\nEND:STANDARD\r\nBEGIN:DAYLIGHT\r\nDTSTART:19700325T020000\r\nRRULE:FREQ=YEARLY;BYDAY=-1SU;BYMONTH=3\r\nTZOFFSETFROM:+0100\r\nTZOFFSETTO:+0200\r\nEND:DAYLIGHT\r\nEND:VTIMEZONE\r\nBEGIN:VEVENT\r\nCREATED:20150416T071333Z\r\nDESCRIPTION:\\n\r\nDTEND;TZID=Europe/Berlin:20150417T083000\r\nDTSTAMP:20150416T071333Z\r\nDTSTART;TZID=Europe/Berlin:20150417T080000\r\nSUMMARY;LANGUAGE=en-us:test\r\nTRANSP:OPAQUE\r\nUID:040000008200E00074C5B7101A82E00800000000A0DC269C2578D001000000000000000\r\n\t0100000008A3301B35D95654890FD338B70702A7F\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
             check_timezone2(ref s);
-            if (s != text2)
+            if (s != expected)
             {
                 MessageBox.Show("test_check_timezone2 test 1 failed", "pelbeFen Outlook DAV");
             }
             string s2 = "BEGIN:VCALENDAR\r\nPRODID:-//Microsoft Corporation//Outlook 15.0 MIMEDIR//EN\r\nVERSION:2.0\r\nBEGIN:VEVENT\r\nCREATED:20150416T071333Z\r\nDESCRIPTION:\\n\r\nDTEND;TZID=Europe/Berlin:20150417T083000\r\nDTSTAMP:20150416T071333Z\r\nDTSTART;TZID=Europe/Berlin:20150417T080000\r\nSUMMARY;LANGUAGE=en-us:test\r\nTRANSP:OPAQUE\r\nUID:040000008200E00074C5B7101A82E00800000000A0DC269C2578D001000000000000000\r\n\t0100000008A3301B35D95654890FD338B70702A7F\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
 
-            if (!has_timezone(text2))
+            if (!has_timezone(expected))
             {
                 MessageBox.Show("test_check_timezone2 test 2 failed", "pelbeFen Outlook DAV");
             }
@@ -271,38 +271,38 @@ namespace outlook_dav
             {
                 MessageBox.Show("check_uid href may not be empty", "pelbeFen Outlook DAV");
             }
-            string text = null;
-            string[] array = Regex.Split(s, "\r\n|\r|\n");
-            for (int i = 0; i < array.Length; i++)
+            string continuation = null;
+            string[] lines = Regex.Split(s, "\r\n|\r|\n");
+            for (int i = 0; i < lines.Length; i++)
             {
-                if (array[i].StartsWith("UID:"))
+                if (lines[i].StartsWith("UID:"))
                 {
-                    string text2 = array[i].Substring(4);
+                    string uid = lines[i].Substring(4);
                     // Only one folded continuation line is joined. Its text is kept so it can be
                     // removed from the output below.
-                    if (i < array.Length - 1 && char.IsWhiteSpace(array[i + 1][0]))
+                    if (i < lines.Length - 1 && char.IsWhiteSpace(lines[i + 1][0]))
                     {
-                        text = array[i + 1];
-                        text2 += text.Trim();
+                        continuation = lines[i + 1];
+                        uid += continuation.Trim();
                     }
                     // "/cal/abc.ics" gives "abc", and "/cal/a.b.ics" gives "a.b".
-                    string text3 = href.Substring(href.LastIndexOf('/') + 1);
-                    text3 = text3.Substring(0, text3.LastIndexOf('.'));
-                    Guid result;
+                    string stem = href.Substring(href.LastIndexOf('/') + 1);
+                    stem = stem.Substring(0, stem.LastIndexOf('.'));
+                    Guid guid;
                     // Guid.ToString() is lowercase, so an upper-case stem never matches and the
                     // UID is always rewritten.
-                    if (!Guid.TryParse(text2, out result) || result.ToString() != text3)
+                    if (!Guid.TryParse(uid, out guid) || guid.ToString() != stem)
                     {
-                        array[i] = "UID:" + text3;
+                        lines[i] = "UID:" + stem;
                     }
                 }
             }
-            s = string.Join("\r\n", array);
+            s = string.Join("\r\n", lines);
             // The old continuation line would otherwise stay after the new UID line and be read as
             // part of it. The match ignores case.
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(continuation))
             {
-                s = new Regex("\\r\\n" + Regex.Escape(text) + "\r\n", RegexOptions.IgnoreCase).Replace(s, "\r\n");
+                s = new Regex("\\r\\n" + Regex.Escape(continuation) + "\r\n", RegexOptions.IgnoreCase).Replace(s, "\r\n");
             }
         }
         public static void test_check_uid()
@@ -312,16 +312,16 @@ namespace outlook_dav
             // through the rewrite.
             string href = Guid.NewGuid() + ".ics";
             check_uid(ref s, href);
-            string text;
+            string param;
             string value;
-            find_element(s, "UID", out text, out value);
-            Guid result;
-            if (!Guid.TryParse(value, out result))
+            find_element(s, "UID", out param, out value);
+            Guid guid;
+            if (!Guid.TryParse(value, out guid))
             {
                 MessageBox.Show("test_check_uid test 1 failed: ", "pelbeFen Outlook DAV");
                 return;
             }
-            if ((result.ToString() + ".ics") != href)
+            if ((guid.ToString() + ".ics") != href)
             {
                 MessageBox.Show("test_check_uid test 2 failed: ", "pelbeFen Outlook DAV");
             }
@@ -362,20 +362,20 @@ namespace outlook_dav
         /// </summary>
         public string export_task_item(TaskItem t, bool is_google)
         {
-            AppointmentItem appointmentItem = (AppointmentItem)(dynamic)Application.CreateItem(OlItemType.olAppointmentItem);
-            appointmentItem.Categories = t.Categories;
-            appointmentItem.Companies = t.Companies;
-            appointmentItem.Importance = t.Importance;
-            appointmentItem.InternetCodepage = t.InternetCodepage;
-            appointmentItem.Mileage = t.Mileage;
-            appointmentItem.NoAging = t.NoAging;
-            appointmentItem.ReminderOverrideDefault = t.ReminderOverrideDefault;
-            appointmentItem.ReminderPlaySound = t.ReminderPlaySound;
-            appointmentItem.ReminderSet = t.ReminderSet;
-            appointmentItem.ReminderSoundFile = t.ReminderSoundFile;
-            appointmentItem.RTFBody = t.RTFBody;
-            appointmentItem.Sensitivity = t.Sensitivity;
-            bool flag = false;
+            AppointmentItem event_item = (AppointmentItem)Application.CreateItem(OlItemType.olAppointmentItem);
+            event_item.Categories = t.Categories;
+            event_item.Companies = t.Companies;
+            event_item.Importance = t.Importance;
+            event_item.InternetCodepage = t.InternetCodepage;
+            event_item.Mileage = t.Mileage;
+            event_item.NoAging = t.NoAging;
+            event_item.ReminderOverrideDefault = t.ReminderOverrideDefault;
+            event_item.ReminderPlaySound = t.ReminderPlaySound;
+            event_item.ReminderSet = t.ReminderSet;
+            event_item.ReminderSoundFile = t.ReminderSoundFile;
+            event_item.RTFBody = t.RTFBody;
+            event_item.Sensitivity = t.Sensitivity;
+            bool has_date = false;
             // MinValue and any date in year 4501 both count as no date and leave the field unset.
             // The due and completed dates use the same test.
             if (t.StartDate != DateTime.MinValue)
@@ -383,19 +383,17 @@ namespace outlook_dav
                 var dt = t.StartDate;
                 if (dt.Year != 4501)
                 {
-                    dt = t.StartDate;
-                    appointmentItem.Start = dt;
-                    flag = true;
+                    event_item.Start = dt;
+                    has_date = true;
                     if (t.ReminderTime != DateTime.MinValue)
                     {
                         dt = t.ReminderTime;
                         if (dt.Year != 4501)
                         {
-                            dt = t.ReminderTime;
                             // Minutes from reminder to start, truncated: a start of 09:00 with a
                             // reminder at 08:45 gives 15, and a reminder after the start gives a
                             // negative value. It is only set when a start date was copied.
-                            appointmentItem.ReminderMinutesBeforeStart = (int)(t.StartDate - dt).TotalMinutes;
+                            event_item.ReminderMinutesBeforeStart = (int)(t.StartDate - dt).TotalMinutes;
                         }
                     }
                 }
@@ -405,80 +403,78 @@ namespace outlook_dav
                 var dt = t.DueDate;
                 if (dt.Year != 4501)
                 {
-                    appointmentItem.End = t.DueDate;
-                    flag = true;
+                    event_item.End = t.DueDate;
+                    has_date = true;
                 }
             }
             // Applies only when a start or due date was copied.
-            if (flag & is_google)
+            if (has_date & is_google)
             {
-                appointmentItem.AllDayEvent = true;
+                event_item.AllDayEvent = true;
             }
-            appointmentItem.Subject = t.Subject;
-            appointmentItem.UnRead = t.UnRead;
+            event_item.Subject = t.Subject;
+            event_item.UnRead = t.UnRead;
             // Outlook writes the item to a temporary file, which is read back and then deleted.
             // The appointment itself is not saved here.
-            string text = get_tmp_file_name() + ".ics";
-            appointmentItem.SaveAs(text, OlSaveAsType.olICal);
-            StreamReader streamReader = new StreamReader(text);
-            string text2 = streamReader.ReadToEnd();
-            streamReader.Close();
-            File.Delete(text);
-            event_to_todo(ref text2);
+            string fn = get_tmp_file_name() + ".ics";
+            event_item.SaveAs(fn, OlSaveAsType.olICal);
+            StreamReader sr = new StreamReader(fn);
+            string s = sr.ReadToEnd();
+            sr.Close();
+            File.Delete(fn);
+            event_to_todo(ref s);
             int start = 0;
             int length = 0;
-            find_component(text2, "VTODO", 0, ref start, ref length);
+            find_component(s, "VTODO", 0, ref start, ref length);
             // Index is the line break before the first END:VTODO, or 0 when there is none. Every
             // insert below uses this same index, so each new line lands above the one inserted
             // before it. STATUS therefore ends up first and X-CFOSDAV-ACTUALWORK last before
             // END:VTODO.
-            int index = new Regex("(\\r\\n|\\n|\\r)END:VTODO", RegexOptions.IgnoreCase).Match(text2).Index;
-            insert(ref text2, index, "X-CFOSDAV-ACTUALWORK:" + t.ActualWork);
-            insert(ref text2, index, "X-CFOSDAV-CARDDATA:" + t.CardData);
-            insert(ref text2, index, "X-CFOSDAV-COMPLETE:" + (t.Complete ? "T" : "F"));
-            insert(ref text2, index, "X-CFOSDAV-ORDINAL:" + t.Ordinal);
-            insert(ref text2, index, "X-CFOSDAV-OWNER:" + t.Owner);
-            insert(ref text2, index, "X-CFOSDAV-ROLE:" + t.Role);
-            insert(ref text2, index, "X-CFOSDAV-SCHEDULEPLUSPRIORITY:" + t.SchedulePlusPriority);
-            insert(ref text2, index, "X-CFOSDAV-STATUSONCOMPLETIONRECIPIENTS:" + t.StatusOnCompletionRecipients);
-            insert(ref text2, index, "X-CFOSDAV-STATUSUPDATERECIPIENTS:" + t.StatusUpdateRecipients);
-            insert(ref text2, index, "X-CFOSDAV-TEAMTASK:" + (t.TeamTask ? "T" : "F"));
-            insert(ref text2, index, "X-CFOSDAV-TODOTASKORDINAL:" + t.ToDoTaskOrdinal);
-            insert(ref text2, index, "X-CFOSDAV-TOTALWORK:" + t.TotalWork);
-            insert(ref text2, index, "CONTACT:" + t.ContactNames);
-            insert(ref text2, index, "PERCENT-COMPLETE:" + t.PercentComplete);
+            int index = new Regex("(\\r\\n|\\n|\\r)END:VTODO", RegexOptions.IgnoreCase).Match(s).Index;
+            insert(ref s, index, "X-CFOSDAV-ACTUALWORK:" + t.ActualWork);
+            insert(ref s, index, "X-CFOSDAV-CARDDATA:" + t.CardData);
+            insert(ref s, index, "X-CFOSDAV-COMPLETE:" + (t.Complete ? "T" : "F"));
+            insert(ref s, index, "X-CFOSDAV-ORDINAL:" + t.Ordinal);
+            insert(ref s, index, "X-CFOSDAV-OWNER:" + t.Owner);
+            insert(ref s, index, "X-CFOSDAV-ROLE:" + t.Role);
+            insert(ref s, index, "X-CFOSDAV-SCHEDULEPLUSPRIORITY:" + t.SchedulePlusPriority);
+            insert(ref s, index, "X-CFOSDAV-STATUSONCOMPLETIONRECIPIENTS:" + t.StatusOnCompletionRecipients);
+            insert(ref s, index, "X-CFOSDAV-STATUSUPDATERECIPIENTS:" + t.StatusUpdateRecipients);
+            insert(ref s, index, "X-CFOSDAV-TEAMTASK:" + (t.TeamTask ? "T" : "F"));
+            insert(ref s, index, "X-CFOSDAV-TODOTASKORDINAL:" + t.ToDoTaskOrdinal);
+            insert(ref s, index, "X-CFOSDAV-TOTALWORK:" + t.TotalWork);
+            insert(ref s, index, "CONTACT:" + t.ContactNames);
+            insert(ref s, index, "PERCENT-COMPLETE:" + t.PercentComplete);
             if (t.DateCompleted != DateTime.MinValue)
             {
                 var dt = t.DateCompleted;
                 if (dt.Year != 4501)
                 {
-                    dt = t.DateCompleted;
                     // COMPLETED is written in UTC with a trailing Z: local 2015-04-17 10:00 at
                     // UTC+2 becomes 20150417T080000Z. ToUniversalTime treats a date of Unspecified
                     // kind as local.
-                    DateTime dateTime = dt.ToUniversalTime();
-                    insert(ref text2, index, "COMPLETED:" + dateTime.ToString("yyyyMMddTHHmmssZ"));
+                    insert(ref s, index, "COMPLETED:" + dt.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"));
                 }
             }
-            string text3 = null;
+            string status = null;
             // Any other status has no case here and produces no STATUS line.
             switch (t.Status)
             {
                 case OlTaskStatus.olTaskNotStarted:
-                    text3 = "NEEDS-ACTION";
+                    status = "NEEDS-ACTION";
                     break;
                 case OlTaskStatus.olTaskInProgress:
-                    text3 = "IN-PROCESS";
+                    status = "IN-PROCESS";
                     break;
                 case OlTaskStatus.olTaskComplete:
-                    text3 = "COMPLETED";
+                    status = "COMPLETED";
                     break;
             }
-            if (text3 != null)
+            if (status != null)
             {
-                insert(ref text2, index, "STATUS:" + text3);
+                insert(ref s, index, "STATUS:" + status);
             }
-            return text2;
+            return s;
         }
 
         /// <summary>
@@ -489,46 +485,46 @@ namespace outlook_dav
         /// </summary>
         private DateTime icalendar_to_datetime(string d, string tz, string ics)
         {
-            string text = "BEGIN:VCALENDAR\r\nPRODID:-//pelbeFenDAV//pelbeFen CalDAV 1.0001//EN\r\nVERSION:2.0";
+            string ini = "BEGIN:VCALENDAR\r\nPRODID:-//pelbeFenDAV//pelbeFen CalDAV 1.0001//EN\r\nVERSION:2.0";
             int start = 0;
             int length = 0;
-            int num = 0;
-            while (find_component(ics, "VTIMEZONE", num, ref start, ref length))
+            int i = 0;
+            while (find_component(ics, "VTIMEZONE", i, ref start, ref length))
             {
                 // Searching resumes after the block just copied, so each VTIMEZONE is taken once
                 // and the loop ends.
-                num = start + length;
-                text += ics.Substring(start, length);
+                i = start + length;
+                ini += ics.Substring(start, length);
             }
-            text += "\r\nBEGIN:VEVENT\r\n";
+            ini += "\r\nBEGIN:VEVENT\r\n";
             if (string.IsNullOrEmpty(tz))
             {
-                text = text + "DTSTART:" + d;
+                ini += "DTSTART:" + d;
             }
             else
             {
-                text += "DTSTART;";
-                text = text + tz + ":" + d;
+                ini += "DTSTART;";
+                ini += tz + ":" + d;
             }
             // A new UID on each call keeps every generated event distinct. Only Start is read
             // back.
-            text = text + "\r\nDURATION:PT1H\r\nUID:" + Guid.NewGuid() + "\r\nSUMMARY:x\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
-            string text2 = get_tmp_file_name() + ".ics";
+            ini += "\r\nDURATION:PT1H\r\nUID:" + Guid.NewGuid() + "\r\nSUMMARY:x\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+            string fn = get_tmp_file_name() + ".ics";
             try
             {
-                StreamWriter streamWriter = new StreamWriter(text2);
-                streamWriter.Write(text);
-                streamWriter.Close();
+                StreamWriter sw = new StreamWriter(fn);
+                sw.Write(ini);
+                sw.Close();
                 // If the file does not open as an appointment, the cast yields null and reading
                 // Start throws, which the catch turns into MinValue.
-                AppointmentItem appointmentItem = Application.Session.OpenSharedItem(text2) as AppointmentItem;
-                File.Delete(text2);
-                return appointmentItem.Start;
+                AppointmentItem ai = Application.Session.OpenSharedItem(fn) as AppointmentItem;
+                File.Delete(fn);
+                return ai.Start;
             }
             catch (System.Exception ex)
             {
                 logger.Error("icalendar_to_datetime exception: " + get_exception_msg(ex) + "\nsrc: " + ex.Source + "\nstack: " + ex.StackTrace);
-                File.Delete(text2);
+                File.Delete(fn);
                 return DateTime.MinValue;
             }
         }
