@@ -376,7 +376,7 @@ namespace outlook_dav
 			}
 			public XElement find_propstat(XElement x, XName n1, XName n2)
 			{
-				XNamespace dav = (XNamespace)"DAV:";
+				XNamespace dav = "DAV:";
 				IEnumerable<XElement> propstats = x.Elements(dav + "propstat");
 				XElement elem = null;
 				foreach (XElement propstat in propstats) {
@@ -415,13 +415,13 @@ namespace outlook_dav
 				if (String.IsNullOrEmpty(body)) {
 					logger.Warn("get_set_location2: no response2");
 				} else {
-					XElement x = ThisAddIn.dav_folder<item_type>.parse_xml(body);
+					XElement x = parse_xml(body);
 					if (x == null) {
 						logger.Error("get_set_location2: xml parser error2 for: " + body);
 					} else {
-						XNamespace dav = (XNamespace)"DAV:";
-						XNamespace cdav = (XNamespace)(is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav");
-						XNamespace pelbefen = (XNamespace)"http://xmlns.davical.org/davical";
+						XNamespace dav = "DAV:";
+						XNamespace cdav = is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav";
+						XNamespace davical = "http://xmlns.davical.org/davical";
 						IEnumerable<XElement> responses = x.Elements(dav + "response");
 						foreach (XElement response in responses) {
 							XElement elem = find_propstat(response, dav + "prop", dav + "resourcetype");
@@ -429,7 +429,7 @@ namespace outlook_dav
 								string col = is_card ? "addressbook" : "calendar";
 								// Picks the first child collection that is a calendar or address
 								// book and not a webdav-binding; its href becomes set_url.
-								if (elem.Element(cdav + col) != null && elem.Element(pelbefen + "webdav-binding") == null) {
+								if (elem.Element(cdav + col) != null && elem.Element(davical + "webdav-binding") == null) {
 									XElement href = response.Element(dav + "href");
 									if (href != null && !String.IsNullOrEmpty(href.Value)) {
 										eval_set_loc(href.Value, ref_loc);
@@ -455,10 +455,10 @@ namespace outlook_dav
 				logger.Info("Server: " + server);
 				string body = rheaders == null ? null : rheaders["Body"];
 				if (!String.IsNullOrEmpty(body)) {
-					XElement x = ThisAddIn.dav_folder<item_type>.parse_xml(body);
+					XElement x = parse_xml(body);
 					if (x != null) {
-						XNamespace dav = (XNamespace)"DAV:";
-						XNamespace cdav = (XNamespace)(is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav");
+						XNamespace dav = "DAV:";
+						XNamespace cdav = is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav";
 						IEnumerable<XElement> responses = x.Elements(dav + "response");
 						foreach (XElement response in responses) {
 							XElement href = response.Element(dav + "href");
@@ -518,10 +518,10 @@ namespace outlook_dav
 				}
 				string body = rheaders == null ? null : rheaders["Body"];
 				if (!String.IsNullOrEmpty(body)) {
-					XElement x = ThisAddIn.dav_folder<item_type>.parse_xml(body);
+					XElement x = parse_xml(body);
 					if (x != null) {
-						XNamespace dav = (XNamespace)"DAV:";
-						XNamespace cdav = (XNamespace)(is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav");
+						XNamespace dav = "DAV:";
+						XNamespace cdav = is_card ? "urn:ietf:params:xml:ns:carddav" : "urn:ietf:params:xml:ns:caldav";
 						IEnumerable<XElement> responses = x.Elements(dav + "response");
 						foreach (XElement response in responses) {
 							XElement propstat = response.Element(dav + "propstat");

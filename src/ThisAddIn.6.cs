@@ -68,11 +68,11 @@ namespace outlook_dav
                     request_headers["Depth"] = "1";
                     request_headers["Content-Type"] = "text/xml";
                     Dictionary<string, string> att = http_request(set_url, "REPORT", href_list, request_headers);
-                    if (att == null || ((string)att["Status"]) != "207")
+                    if (att == null || att["Status"] != "207")
                     {
                         return;
                     }
-                    doc = (string)att["Body"];
+                    doc = att["Body"];
                     XElement xml_root = parse_xml(doc);
                     if (xml_root == null)
                     {
@@ -273,7 +273,7 @@ namespace outlook_dav
                     {"Depth", "0" },
                     {"Content-Type", "application/xml; charset=utf-8" }
                 });
-                string body = (att == null) ? null : (string)att["Body"];
+                string body = (att == null) ? null : att["Body"];
                 if (String.IsNullOrEmpty(body))
                 {
                     return null;
@@ -834,7 +834,7 @@ namespace outlook_dav
                         {
                             att = do_http_request(url, verb, data, r_h);
                         }
-                        string Status = (string)att["Status"];
+                        string Status = att["Status"];
                         if (Status != "301" && Status != "302")
                         {
                             break;
@@ -890,7 +890,7 @@ namespace outlook_dav
             /// </summary>
             public void test_http_request()
             {
-                bool okay_x = test_mode;
+                bool test_mode_save = test_mode;
                 test_mode = false;
                 Dictionary<string, string> r_h = new Dictionary<string, string>();
 
@@ -921,7 +921,7 @@ namespace outlook_dav
                     MessageBox.Show(ex.txt, "pelbeFen Outlook DAV test");
                 }
                 http_error = false;
-                test_mode = okay_x;
+                test_mode = test_mode_save;
             }
 
             /// <summary>
