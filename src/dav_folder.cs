@@ -271,7 +271,7 @@ namespace outlook_dav
 				folder_item_info fi = download_entry(href, entry_id);
 				if (fi == null)
 					return;
-				fi.todo = 4; // reconcile_local
+				fi.todo = todo_new_remote_entry_new_local; // reconcile_local
 				items_from_server[new href_key(href)] = fi;
 			}
 			private item_type update_local_entry(item_type old, string href, folder_item_info fi)
@@ -494,7 +494,7 @@ namespace outlook_dav
 							{
 								logger.Info("deleting " + item.Value.href + " (no longer on server)");
 								folder_item_info fi = new folder_item_info();
-								fi.todo = 3;
+								fi.todo = todo_delete_remote;
 								fi.last_modified = item.Value.last_modified;
 								fi.entry_id = item.Key;
 								items_from_server[new href_key(item.Value.href)] = fi;
@@ -508,7 +508,7 @@ namespace outlook_dav
 					{
 						if (item.Value != null)
 						{
-							item.Value.todo = 2; // create_or_update_local
+							item.Value.todo = todo_take_remote_entry; // create_or_update_local
 							items_from_server[item.Key] = item.Value;
 						}
 					}
