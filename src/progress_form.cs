@@ -1,7 +1,6 @@
 using log4net;
 using System;
 using System.Net.Http;
-using Final = Microsoft.Office.Interop.Outlook;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools.Outlook;
 using static outlook_dav.ThisAddIn;
