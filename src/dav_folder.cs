@@ -445,7 +445,7 @@ namespace outlook_dav
 					var resps = x.Elements(dav_ns + "response");
 					// Stays true only if no response passes the filters below, and is used only
 					// for logging.
-					bool any_data = true;
+					bool no_valid_items = true;
 					foreach (var resp in resps)
 					{
 						XElement href_el = resp.Element(dav_ns + "href");
@@ -460,7 +460,7 @@ namespace outlook_dav
 						XElement typ = find_propstat(resp, dav_ns + "prop", dav_ns + "resourcetype");
 						if (typ != null && typ.Element(dav_ns + "collection") != null)
 							continue; // folder or mounted thingy
-						any_data = false;
+						no_valid_items = false;
 						{
 							href_key key = new href_key(path);
 							string entry_id = get_item_entry_id_by_href(path);
@@ -482,7 +482,7 @@ namespace outlook_dav
 							}
 						}
 					}
-					if (any_data)
+					if (no_valid_items)
 						logger.Info("no valid response items found in: " + res);
 					// Every relation missing from the listing is queued for local deletion, so an
 					// empty listing queues all of them.
