@@ -333,7 +333,7 @@ namespace outlook_dav
 		{
 		    folder_item_info fi = download_entry(href);
 		    if(fi == null) return;
-		    fi.todo = 4;
+		    fi.todo = todo_new_remote_entry_new_local;
 		    items_from_server[new href_key(href)] = fi;
 		}
 
@@ -470,8 +470,8 @@ namespace outlook_dav
 			    return;
 			}
 		    Dictionary<string, string> result;
-		    string report = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
-		    result = http_request(set_url, "PROPFIND", report, new Dictionary<string, string>{{"Depth", "1"},{"Content-Type", "application/xml"}});
+		    string propfind = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
+		    result = http_request(set_url, "PROPFIND", propfind, new Dictionary<string, string>{{"Depth", "1"},{"Content-Type", "application/xml"}});
 		
 		    string txt = result == null || result["Status"] != "207" ? null : result["Body"];
 		    if(String.IsNullOrEmpty(txt))
@@ -489,23 +489,23 @@ namespace outlook_dav
 		    XNamespace DAV = "DAV:";
 		    foreach(var pair in local_items) pair.Value.found = false;
 		    var download_items = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
-		    var hrefs = root.Elements(DAV + "response");
-		    bool have_hrefs = true;
-		    foreach(var href in hrefs)
+		    var responses = root.Elements(DAV + "response");
+		    bool no_valid_items = true;
+		    foreach(var resp in responses)
 			{
-			    var h = href.Element(DAV + "href");
+			    var h = resp.Element(DAV + "href");
 			    if(h == null || String.IsNullOrEmpty(h.Value)) continue;
 			    var link = host_relative_url(h.Value);
 			    // The collection lists itself; its href is a suffix of set_url after unescaping.
 			    if(add_slash(href_key.unescaped(set_url)).EndsWith(add_slash(href_key.unescaped(link)))) continue; // get rid of the collection itself
-			    var ex = find_propstat(href, DAV + "prop", DAV + "getetag");
-			    if(ex == null || String.IsNullOrEmpty(ex.Value)) continue; // no etag -> no use
-			    var type = find_propstat(href, DAV + "prop", DAV + "resourcetype");
+			    var et = find_propstat(resp, DAV + "prop", DAV + "getetag");
+			    if(et == null || String.IsNullOrEmpty(et.Value)) continue; // no etag -> no use
+			    var type = find_propstat(resp, DAV + "prop", DAV + "resourcetype");
 			    bool collection = type != null && type.Element(DAV + "collection") != null;
 			    if(collection) continue; // skip collections, we don't import sub-sub-folders anyway
 			    // Cleared once any usable item is seen; a listing with only skipped entries is
 			    // logged.
-			    have_hrefs = false;
+			    no_valid_items = false;
 			    var key = new href_key(link);
 			    local_item_info li = null;
 			    if(local_items.TryGetValue(key, out li))
@@ -513,7 +513,7 @@ namespace outlook_dav
 				    // Found items are kept even when unchanged; anything not found is deleted
 				    // locally below.
 				    li.found = true; // prevent deletion (not on server) anyway
-				    if(li.etag != ex.Value)
+				    if(li.etag != et.Value)
 					{
 					    log("newer item on server: " + link);
 					    download_items[key] = null;
@@ -525,14 +525,14 @@ namespace outlook_dav
 				    download_items[key] = null;
 				}
 			}
-		    if(have_hrefs) log("no valid response items found in: " + txt);
+		    if(no_valid_items) log("no valid response items found in: " + txt);
 
 		    foreach(var pair in local_items)
 			if(!pair.Value.found)
 			    {
 				log("deleting " + pair.Key.href + " (no longer on server)");
 				var fi = new folder_item_info();
-				fi.todo = 3;
+				fi.todo = todo_delete_remote;
 				fi.last_modified = local_items[pair.Key].last_modified;
 				items_from_server[pair.Key] = fi;
 			    }
@@ -542,7 +542,7 @@ namespace outlook_dav
 		    foreach(var pair in download_items)
 			if(pair.Value != null)
 			    {
-				pair.Value.todo = 2;
+				pair.Value.todo = todo_take_remote_entry;
 				items_from_server[pair.Key] = pair.Value;
 			    }
 		    log("sync_with_server finished");

@@ -85,12 +85,12 @@ namespace outlook_dav
                             }
                         }
 
-                        string href2 = kv.Key.href;
-                        href_key href_key2 = kv.Key;
-                        log("sync_to_local: " + href2 + " / " + kv.Value.todo);
+                        string entry_href = kv.Key.href;
+                        href_key entry_key = kv.Key;
+                        log("sync_to_local: " + entry_href + " / " + kv.Value.todo);
 
-                        item_type itm2 = default(item_type);
-                        bool found_item = local_hrefs.TryGetValue(kv.Key, out itm2);
+                        item_type itm = default(item_type);
+                        bool found_item = local_hrefs.TryGetValue(kv.Key, out itm);
 
                         switch (kv.Value.todo)
                         {
@@ -103,40 +103,40 @@ namespace outlook_dav
                                     continue;
                                 }
 
-                                DateTime last_mod_stamp = last_modification_time(itm2);
-                                set_user_property(itm2, "etag", kv.Value.etag);
+                                DateTime last_mod_stamp = last_modification_time(itm);
+                                set_user_property(itm, "etag", kv.Value.etag);
                                 // The server moved the item: the href property and the key in
                                 // local_items are both rewritten, so the next sync finds it under
                                 // the new name.
-                                if (!string.IsNullOrEmpty(kv.Value.new_href) && kv.Value.new_href != href2)
+                                if (!string.IsNullOrEmpty(kv.Value.new_href) && kv.Value.new_href != entry_href)
                                 {
-                                    set_user_property(itm2, "href", kv.Value.new_href);
-                                    href_key2 = new href_key(kv.Value.new_href);
+                                    set_user_property(itm, "href", kv.Value.new_href);
+                                    entry_key = new href_key(kv.Value.new_href);
                                     // This throws if local_items has no entry for the old key; the
                                     // outer catch then ends the whole pass.
-                                    local_items[href_key2] = local_items[kv.Key];
+                                    local_items[entry_key] = local_items[kv.Key];
                                     local_items.Remove(kv.Key);
-                                    href2 = kv.Value.new_href;
+                                    entry_href = kv.Value.new_href;
                                 }
 
                                 // Save first so that last_modification_time below reads the time
                                 // after the etag and href change.
-                                save_item(itm2);
+                                save_item(itm);
                                 // The stored stamp is refreshed only when the item wasn't changed
                                 // after the upload, so a later local edit still counts as
                                 // modified.
                                 if (!is_modified(last_mod_stamp, kv.Value.last_modified))
                                 {
-                                    local_items[href_key2] = new local_item_info(kv.Value.etag, last_modification_time(itm2));
+                                    local_items[entry_key] = new local_item_info(kv.Value.etag, last_modification_time(itm));
                                 }
 
                                 break;
 
                             case 1:
-                                local_items.Remove(href_key2);
+                                local_items.Remove(entry_key);
                                 break;
 
-                            case 4:
+                            case todo_new_remote_entry_new_local:
                                 if (!found_item)
                                 {
                                     fast_update = true;
@@ -145,30 +145,30 @@ namespace outlook_dav
 
                                 // ignore_add keeps the item that has just been written from being
                                 // seen as a new local item and uploaded again.
-                                ignore_add.Add(href_key2);
-                                itm2 = update_local_entry(itm2, href2, kv.Value);
-                                log("conflict for " + href2 + "\n" + "   " + get_item_summary(itm2));
-                                if (itm2 != null && !server_to_local_only)
+                                ignore_add.Add(entry_key);
+                                itm = update_local_entry(itm, entry_href, kv.Value);
+                                log("conflict for " + entry_href + "\n" + "   " + get_item_summary(itm));
+                                if (itm != null && !server_to_local_only)
                                 {
-                                    invoke_inspector(itm2);
+                                    invoke_inspector(itm);
                                 }
 
                                 break;
 
-                            case 2:
+                            case todo_take_remote_entry:
                                 // Added before the item is created or updated, for the same reason
                                 // as above.
-                                ignore_add.Add(href_key2);
+                                ignore_add.Add(entry_key);
                                 if (found_item)
                                 {
                                     local_item_info li = null;
-                                    local_items.TryGetValue(href_key2, out li);
+                                    local_items.TryGetValue(entry_key, out li);
 
                                     bool is_conflict = false;
                                     // A local change made after the last sync, followed by a
                                     // server update, counts as a conflict; the server version
                                     // still wins.
-                                    if (li != null && is_modified(last_modification_time(itm2), li.last_modified))
+                                    if (li != null && is_modified(last_modification_time(itm), li.last_modified))
                                     {
                                         // +++ this means that we have fetched the update for an item which we have modified locally
                                         // +++ it means that we should do some conflict resolution at this point, but as long as i haven't
@@ -176,15 +176,15 @@ namespace outlook_dav
                                         is_conflict = true;
                                     }
 
-                                    itm2 = update_local_entry(itm2, href2, kv.Value);
+                                    itm = update_local_entry(itm, entry_href, kv.Value);
 
                                     if (is_conflict && !server_to_local_only)
                                     {
-                                        log("remote conflict for " + href2 + "\n" +
-                                            "   " + get_item_summary(itm2));
-                                        if (itm2 != null)
+                                        log("remote conflict for " + entry_href + "\n" +
+                                            "   " + get_item_summary(itm));
+                                        if (itm != null)
                                         {
-                                            invoke_inspector(itm2);
+                                            invoke_inspector(itm);
                                         }
                                     }
                                 }
@@ -192,26 +192,26 @@ namespace outlook_dav
                                 {
                                     // No local item with this href yet, so a new one is created
                                     // from the server data.
-                                    itm2 = update_local_entry(default(item_type), href2, kv.Value);
+                                    itm = update_local_entry(default(item_type), entry_href, kv.Value);
                                 }
                                 break;
 
-                            case 3:
+                            case todo_delete_remote:
                                 // The local item is already gone: only the stale map entry is
                                 // removed.
                                 if (!found_item)
                                 {
-                                    local_items.Remove(href_key2);
+                                    local_items.Remove(entry_key);
                                     continue;
                                 }
                                 // Only items that carry an etag have been synced before; items
                                 // without one are local only and aren't deleted on a remote
                                 // delete.
-                                if (!string.IsNullOrEmpty(get_user_property(itm2, "etag")))
+                                if (!string.IsNullOrEmpty(get_user_property(itm, "etag")))
                                 {
-                                    log("remote -> local delete: " + href2);
-                                    delete_item(itm2);
-                                    local_items.Remove(href_key2);
+                                    log("remote -> local delete: " + entry_href);
+                                    delete_item(itm);
+                                    local_items.Remove(entry_key);
                                 }
                                 break;
                         }
@@ -470,15 +470,15 @@ namespace outlook_dav
                 else
                 {
                     Uri u = null;
-                    string url2 = set_url_base(org_url);
+                    string base_url = set_url_base(org_url);
 
                     if (Uri.TryCreate(set_loc, UriKind.Relative, out u))
                     {
-                        set_url = url2 + set_loc;
+                        set_url = base_url + set_loc;
                     }
                     else if (Uri.TryCreate(url_base + set_loc, UriKind.Absolute, out u))
                     {
-                        set_url = url2 + set_loc;
+                        set_url = base_url + set_loc;
                     }
                 }
 
@@ -539,8 +539,8 @@ namespace outlook_dav
                     XElement rt = find_propstat(r, dns + "prop", dns + "resourcetype");
                     if (rt != null && rt.Element(dns + "collection") != null) // collection is nothing but a folder
                     {
-                        string n1 = is_card ? "addressbook": "calendar";
-                        XElement cal = rt.Element(cns + n1);
+                        string type_name = is_card ? "addressbook": "calendar";
+                        XElement cal = rt.Element(cns + type_name);
                         // DAViCal webdav-binding collections only do PUT/GET and are skipped.
                         if (cal != null && rt.Element(ens + "webdav-binding") == null) // a calendar and no WebDAV resource which can only do PUT/GET
                         {
@@ -848,13 +848,13 @@ namespace outlook_dav
                 }
             }
 
-            private void download_entries(ref Dictionary<href_key, folder_item_info> local_items)
+            private void download_entries(ref Dictionary<href_key, folder_item_info> items)
             {
                 try
                 {
                     Dictionary<href_key, folder_item_info> new_items = new Dictionary<href_key, folder_item_info>();
 
-                    foreach (KeyValuePair<href_key, folder_item_info> kv in local_items)
+                    foreach (KeyValuePair<href_key, folder_item_info> kv in items)
                     {
                         // A GET per href; entries that fail, have no body or etag, or hold the
                         // wrong component are left out of the result.
@@ -915,7 +915,7 @@ namespace outlook_dav
 
                     // The map is replaced only after every GET; when one throws, the caller's map
                     // stays unchanged.
-                    local_items = new_items;
+                    items = new_items;
                 }
                 catch (Exception e)
                 {

@@ -70,10 +70,10 @@ namespace outlook_dav {
                   "<D:href>" + xml_text(url_base + fi.Key.href) + "</D:href>" +
                   "<D:propstat>" +
                   "<D:prop>";
-                status = null;
-                resp.TryGetValue("ETag", out status);
-                if(!string.IsNullOrEmpty(status)) {
-                  mock += "<D:getetag>" + xml_text(status) + "</D:getetag>";
+                string etag = null;
+                resp.TryGetValue("ETag", out etag);
+                if(!string.IsNullOrEmpty(etag)) {
+                  mock += "<D:getetag>" + xml_text(etag) + "</D:getetag>";
                 }
                 if(is_card) {
                   mock += "<C:address-data>" + xml_text(body) + "</C:address-data>\n";
@@ -97,7 +97,7 @@ namespace outlook_dav {
         XNamespace Ns = "DAV:";
         XNamespace CalDav = "urn:ietf:params:xml:ns:caldav";
         XNamespace CardDav = "urn:ietf:params:xml:ns:carddav";
-        XName Data = is_card ? (XName)(CardDav + "address-data") : (XName)(CalDav + "calendar-data");
+        XName Data = is_card ? CardDav + "address-data" : CalDav + "calendar-data";
 
         foreach(XElement response in parts.Elements(Ns + "response")) {
           folder_item_info fi = new folder_item_info();
@@ -204,9 +204,9 @@ namespace outlook_dav {
       if (parts == null)
         return null;
       XNamespace Ns = "DAV:";
-      XNamespace CalDav = "http://calendarserver.org/ns/";
+      XNamespace CalServer = "http://calendarserver.org/ns/";
       foreach (XElement response in parts.Elements(Ns + "response")) {
-        XElement Ctag = find_propstat (response, Ns+"prop", CalDav+"getctag");
+        XElement Ctag = find_propstat (response, Ns+"prop", CalServer+"getctag");
         if (Ctag != null && !string.IsNullOrEmpty (Ctag.Value))
           return Ctag.Value;
       }
@@ -559,12 +559,12 @@ namespace outlook_dav {
           }
           else {
             new_url = new Uri (url);
-            string p0;
+            string base_url;
             if((new_url.Scheme == "http" && new_url.Port == 80) || (new_url.Scheme == "https" && new_url.Port == 443))
-              p0 = new_url.GetComponents (UriComponents.Scheme | UriComponents.UserInfo | UriComponents.Host, UriFormat.UriEscaped);
+              base_url = new_url.GetComponents (UriComponents.Scheme | UriComponents.UserInfo | UriComponents.Host, UriFormat.UriEscaped);
             else
-              p0 = new_url.GetComponents (UriComponents.Scheme | UriComponents.UserInfo | UriComponents.Host | UriComponents.Port, UriFormat.UriEscaped);
-            url = p0 + location;
+              base_url = new_url.GetComponents (UriComponents.Scheme | UriComponents.UserInfo | UriComponents.Host | UriComponents.Port, UriFormat.UriEscaped);
+            url = base_url + location;
             if (!Uri.TryCreate (url, UriKind.Absolute, out new_url))
               break;
           }

@@ -329,10 +329,10 @@ namespace outlook_dav
                 string p = new Uri(set_url).AbsolutePath;
                 List<string> lhrefs = new List<string>();
 
-                foreach (object obj in folder.Items)
+                foreach (object oitem in folder.Items)
                 {
                     item_type i;
-                    try { i = (item_type)obj; } catch { continue; }
+                    try { i = (item_type)oitem; } catch { continue; }
 
                     string href = get_user_property(i, "href");
                     string etag = get_user_property(i, "etag");
@@ -423,7 +423,7 @@ namespace outlook_dav
             {
                 folder_item_info fi = download_entry(href);
                 if (fi == null) return;
-                fi.todo = 4;
+                fi.todo = todo_new_remote_entry_new_local;
                 items_from_server[href] = fi;
             }
 
@@ -470,12 +470,12 @@ namespace outlook_dav
                 log("updating items on server: " + set_url);
 
                 int http_code;
-                string an, href;
+                string new_href, href;
                 folder_item_info fi;
 
                 foreach (KeyValuePair<string, folder_item_info> pair in items_to_server)
                 {
-                    an = null;
+                    new_href = null;
                     href = pair.Key;
                     fi = new folder_item_info();
                     switch (pair.Value.todo)
@@ -484,7 +484,7 @@ namespace outlook_dav
                             {
                                 log("local update " + href);
                                 string etag;
-                                http_code = upload_entry(href, pair.Value, out etag, out an);
+                                http_code = upload_entry(href, pair.Value, out etag, out new_href);
                                 // 412 means the server copy changed since the stored ETag. The
                                 // local edit is dropped in favour of the server version.
                                 if (http_code == 412)
@@ -497,20 +497,20 @@ namespace outlook_dav
                                 {
                                     // successful upload - get etag and href from response - lookup in server if not in response
                                     if (string.IsNullOrEmpty(etag))
-                                        etag = get_etag_from_server(string.IsNullOrEmpty(an) ? href : an);
+                                        etag = get_etag_from_server(string.IsNullOrEmpty(new_href) ? href : new_href);
 
                                     // Without an ETag, nothing is recorded. The item keeps a null
                                     // ETag locally and is uploaded again as new on the next pass.
                                     if (!string.IsNullOrEmpty(etag))
                                     {
-                                        if (!string.IsNullOrEmpty(an))
-                                            log("server renamed item: " + href + " to " + an);
+                                        if (!string.IsNullOrEmpty(new_href))
+                                            log("server renamed item: " + href + " to " + new_href);
 
                                         fi.todo = 0;
                                         fi.etag = etag;
                                         fi.last_modified = pair.Value.last_modified;
                                         fi.item_data = pair.Value.item_data;
-                                        fi.new_href = an;
+                                        fi.new_href = new_href;
                                         items_from_server[href] = fi;
                                         log("local update success, etag from put: " + etag);
                                     }
@@ -591,32 +591,32 @@ namespace outlook_dav
 
                     if (do_propfind)
                     {
-                        string xml1 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
-                        dict = http_request(set_url, "PROPFIND", xml1, new Dictionary<string, string>() { { "Depth", "1" }, { "Content-Type", "text/xml" } });
+                        string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:getcontenttype/><D:resourcetype/><D:getetag/></D:prop></D:propfind>";
+                        dict = http_request(set_url, "PROPFIND", xml, new Dictionary<string, string>() { { "Depth", "1" }, { "Content-Type", "text/xml" } });
                     }
                     else
                     {
-                        string xml2 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
+                        string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
                         if (folder.DefaultItemType == Outlook.OlItemType.olContactItem)
-                            xml2 += "<card:addressbook-query xmlns:D=\"DAV:\" xmlns:card=\"urn:ietf:params:xml:ns:carddav\"><D:prop><D:getetag/></D:prop><card:filter/></card:addressbook-query>";
+                            xml += "<card:addressbook-query xmlns:D=\"DAV:\" xmlns:card=\"urn:ietf:params:xml:ns:carddav\"><D:prop><D:getetag/></D:prop><card:filter/></card:addressbook-query>";
                         else
                         {
                             string todo_or_event = folder.DefaultItemType == Outlook.OlItemType.olTaskItem && !is_google ? "VTODO" : "VEVENT";
-                            xml2 += "<cal:calendar-query xmlns:D=\"DAV:\" xmlns:cal=\"urn:ietf:params:xml:ns:caldav\"><D:prop><D:getetag/></D:prop><cal:filter><cal:comp-filter name=\"VCALENDAR\"><cal:comp-filter name=\"" + todo_or_event + "\"></cal:comp-filter></cal:comp-filter></cal:filter></cal:calendar-query>";
+                            xml += "<cal:calendar-query xmlns:D=\"DAV:\" xmlns:cal=\"urn:ietf:params:xml:ns:caldav\"><D:prop><D:getetag/></D:prop><cal:filter><cal:comp-filter name=\"VCALENDAR\"><cal:comp-filter name=\"" + todo_or_event + "\"></cal:comp-filter></cal:comp-filter></cal:filter></cal:calendar-query>";
                         }
-                        dict = http_request(set_url, "REPORT", xml2, new Dictionary<string, string>() { { "Depth", "1" }, { "Content-Type", "text/xml" } });
+                        dict = http_request(set_url, "REPORT", xml, new Dictionary<string, string>() { { "Depth", "1" }, { "Content-Type", "text/xml" } });
                     }
 
-                    string s1 = dict == null || dict["Status"] != "207" ? null : dict["Body"];
-                    if (string.IsNullOrEmpty(s1))
+                    string body = dict == null || dict["Status"] != "207" ? null : dict["Body"];
+                    if (string.IsNullOrEmpty(body))
                     {
                         log("no response");
                         return;
                     }
-                    XElement t1 = parse_xml(s1);
-                    if (t1 == null)
+                    XElement x = parse_xml(body);
+                    if (x == null)
                     {
-                        log("xml parser error for: " + s1);
+                        log("xml parser error for: " + body);
                         return;
                     }
                     ctag = chg_tag;
@@ -628,7 +628,7 @@ namespace outlook_dav
 
                     Dictionary<string, folder_item_info> deep_fetch = new Dictionary<string, folder_item_info>();
 
-                    IEnumerable<XElement> responses = t1.Elements(dav + "response");
+                    IEnumerable<XElement> responses = x.Elements(dav + "response");
 
                     bool is_bad = true;
 
@@ -669,7 +669,7 @@ namespace outlook_dav
                         }
                     }
                     if (is_bad)
-                        log("no valid response items found in: " + s1);
+                        log("no valid response items found in: " + body);
 
                     // remove stale local items
                     foreach (KeyValuePair<string, local_item_info> pair in local_items)
@@ -678,7 +678,7 @@ namespace outlook_dav
                         {
                             log("deleting " + pair.Key + " (no longer on server)");
                             folder_item_info del_fi = new folder_item_info();
-                            del_fi.todo = 3;
+                            del_fi.todo = todo_delete_remote;
                             del_fi.last_modified = local_items[pair.Key].last_modified;
                             items_from_server[pair.Key] = del_fi;
                         }
@@ -695,7 +695,7 @@ namespace outlook_dav
                         // bad status, no ETag, no data, or a component type that does not fit the
                         // folder. Such hrefs are skipped in this pass.
                         if (pair.Value == null) continue;
-                        pair.Value.todo = 2;
+                        pair.Value.todo = todo_take_remote_entry;
                         items_from_server[pair.Key] = pair.Value;
                     }
 
@@ -729,10 +729,10 @@ namespace outlook_dav
                         {
                             // we introduce a hashed dict for the folder items here to reduce complexity from n^2 to n for *not* having to do a folder lookup for each operation
                             hitems = new Dictionary<string, item_type>();
-                            foreach (object obj in folder.Items)
+                            foreach (object oitem in folder.Items)
                             {
                                 item_type fitem;
-                                try { fitem = (item_type)obj; } catch { continue; }
+                                try { fitem = (item_type)oitem; } catch { continue; }
                                 string fhref = get_user_property(fitem, "href");
                                 if (!string.IsNullOrEmpty(fhref))
                                     hitems[fhref] = fitem;
@@ -801,7 +801,7 @@ namespace outlook_dav
                                     break;
                                 }
 
-                            case 4:
+                            case todo_new_remote_entry_new_local:
                                 {
                                     // Conflict resolution replaces the local item with the server
                                     // copy and opens it in an inspector, so the user sees that
@@ -818,7 +818,7 @@ namespace outlook_dav
                                     break;
                                 }
 
-                            case 2:
+                            case todo_take_remote_entry:
                                 {
                                     if (have_item)
                                     {
@@ -844,7 +844,7 @@ namespace outlook_dav
                                     break;
                                 }
 
-                            case 3:
+                            case todo_delete_remote:
                                 {
                                     // Already gone locally, so only the snapshot entry is dropped.
                                     if (!have_item)
@@ -1226,9 +1226,7 @@ namespace outlook_dav
                         return 412; // Precondition Failed - ETag doesn't match
                     if (http_code < 400)
                     {
-                        string rgh_etag;
-                        resp.TryGetValue("ETag", out rgh_etag);
-                        etag = rgh_etag;
+                        resp.TryGetValue("ETag", out etag);
                         return 200;
                     }
                     else
@@ -1270,9 +1268,9 @@ namespace outlook_dav
                     }
 
                     string u;
-                    foreach (KeyValuePair<string, folder_item_info> fi in c)
+                    foreach (KeyValuePair<string, folder_item_info> pair in c)
                     {
-                        u = fi.Key;
+                        u = pair.Key;
                         // The hrefs are escaped for XML, since they are spliced into the request
                         // body as text.
                         xml += "<D:href>" + u.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;") + "</D:href>";
@@ -1294,7 +1292,7 @@ namespace outlook_dav
                     XNamespace dav = "DAV:";
                     XNamespace caldav = "urn:ietf:params:xml:ns:caldav";
                     XNamespace carddav = "urn:ietf:params:xml:ns:carddav";
-                    XName counted = is_card ? carddav + "address-data" : caldav + "calendar-data";
+                    XName data_xn = is_card ? carddav + "address-data" : caldav + "calendar-data";
 
                     IEnumerable<XElement> responses = x.Elements(dav + "response");
 
@@ -1330,7 +1328,7 @@ namespace outlook_dav
                         }
 
                         XElement x_data = null;
-                        try { x_data = re.Element(dav + "propstat").Element(dav + "prop").Element(counted); }
+                        try { x_data = re.Element(dav + "propstat").Element(dav + "prop").Element(data_xn); }
                         catch { }
                         if (x_data == null || string.IsNullOrEmpty(x_data.Value))
                         {
@@ -1666,11 +1664,11 @@ namespace outlook_dav
             /// <summary>
             /// Wraps do_http_request so an exception becomes a 503 result and never a throw.
             /// </summary>
-            private Dictionary<string, string> http_request(string item, string verb, string data, Dictionary<string, string> d)
+            private Dictionary<string, string> http_request(string u, string verb, string data, Dictionary<string, string> d)
             {
                 try
                 {
-                    return do_http_request(item, verb, data, d);
+                    return do_http_request(u, verb, data, d);
                 }
                 catch (Exception e)
                 {
@@ -2533,7 +2531,7 @@ namespace outlook_dav
                 sw.Close();
                 Outlook.AppointmentItem ii = Application.Session.OpenSharedItem(fn) as Outlook.AppointmentItem;
                 System.IO.File.Delete(fn);
-                return (DateTime)ii.Start;
+                return ii.Start;
             }
             catch (Exception e)
             {
