@@ -614,8 +614,8 @@ namespace outlook_dav
                         logger.Error("   Authentication error for user " + user + "\n   WWW-Authenicate: " + hwrsp.Headers.Get("WWW-Authenticate"));
                         MessageBox.Show("Authentication error for user " + user, "pelbeFen Outlook DAV");
                     }
-                    string set = Convert.ToString((int)hsc);
-                    att["Status"] = set;
+                    string code = Convert.ToString((int)hsc);
+                    att["Status"] = code;
                     Stream rs = hwrsp.GetResponseStream();
                     string ds = new StreamReader(rs, Encoding.UTF8).ReadToEnd();
                     if ((int)hsc >= 400)
